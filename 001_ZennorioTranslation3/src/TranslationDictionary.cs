@@ -74,10 +74,10 @@ namespace Zennorio.Translation3
         /// </summary>
         /// <param name="category">The category which the translation is in.</param>
         /// <param name="key">The translation's identification key.</param>
-        /// <param name="returnCatKeyIfMissing">If true, then the string returned by this method will never be null
+        /// <param name="showMissing">If true, then the string returned by this method will never be null
         /// and will return the category-key pair as a string when a translation is missing.</param>
         /// <value>The translation.</value>
-        public string this[string category, string key, bool returnCatKeyIfMissing = true]
+        public string this[string category, string key, bool showMissing = true]
         {
             get
             {
@@ -88,7 +88,7 @@ namespace Zennorio.Translation3
                 }
 
                 // ReSharper disable once InvertIf
-                if (returnCatKeyIfMissing)
+                if (showMissing)
                 {
                     // The fallback text makes a missing translation visible on screen instead of
                     // leaving a control blank.

@@ -14,6 +14,11 @@ namespace Zennorio.ErrorReport
         private const string URL_HTTPS = "https://service.reporting.example/error-report/v1/upload";
         private const string URL_HTTP = "http://service.reporting.example/error-report/v1/upload";
 
+        /// <summary>
+        /// Gets or sets the address that reports are uploaded to; the report service by default.
+        /// </summary>
+        public static string UploadUrl { get; set; } = URL_HTTPS;
+
         public static async Task SendAsync(
           string sourceFilePath,
           CancellationToken cancellationToken,
@@ -40,7 +45,7 @@ namespace Zennorio.ErrorReport
 
             form.Add(content, "file", fileName);
             
-            using HttpResponseMessage response = await client.PostAsync(URL_HTTPS, (HttpContent)form, cancellationToken);
+            using HttpResponseMessage response = await client.PostAsync(UploadUrl, (HttpContent)form, cancellationToken);
 
             // Only 200 counts as accepted; any other status, 2xx ones included, throws, so the
             // caller keeps the file for a retry.

@@ -104,7 +104,7 @@ namespace Zennorio.WinForms.Utils
             else
             {
                 result = DialogResult.Cancel;
-                WinFormsUtils.TryInvoke(parentForm, () => result = base.ShowDialog(parentForm), showErrorDetailsToUser: false);
+                WinFormsUtils.TryInvoke(parentForm, () => result = base.ShowDialog(parentForm));
             }
 
             // True only when Send was pressed, since only that handler sets OK.

@@ -266,7 +266,7 @@ namespace Zennorio.WinForms.Utils
         /// <summary>
         /// Runs the delegate on the UI thread, asynchronously when required, if the control is not disposed and has a handle.
         /// </summary>
-        public static void TryBeginInvokeIfRequired(Control control, Action guiAction, bool delayUntilHandleCreated = DefaultDelayUntilHandleCreated)
+        public static void TryBeginInvokeIfRequired(this Control control, Action guiAction, bool delayUntilHandleCreated = DefaultDelayUntilHandleCreated)
         {
             if (guiAction == null)
             {
