@@ -145,6 +145,7 @@ namespace Zennorio.ErrorReport
           IProgress<UploadProgressInfo> progress,
           bool allowConcurrentSending)
         {
+            bool flagSetHere = false;
             try
             {
                 // The public overload always goes through the flag; the background loop already
@@ -157,7 +158,7 @@ namespace Zennorio.ErrorReport
                         // exception instead of waiting.
                         if (isSendingOneOrMoreFiles)
                             return Tuple.Create(false, (Exception)null);
-                        isSendingOneOrMoreFiles = true;
+                        isSendingOneOrMoreFiles = flagSetHere = true;
                     }
                 }
 
@@ -176,10 +177,9 @@ namespace Zennorio.ErrorReport
             }
             finally
             {
-                // Clears the flag only when this call set it, including on the early return at
-                // 136. An early return also clears a flag set by another call, letting a further
-                // send start alongside it.
-                if (!allowConcurrentSending)
+                // Clears the flag only when this call set it, so an early return leaves another
+                // call's flag in place.
+                if (flagSetHere)
                 {
                     lock (isSendingLock)
                     {

@@ -1,0 +1,33 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+
+namespace Zennorio.Tests
+{
+    /// <summary>
+    /// Starts stubs/server/stub_server.py (the update-server and report-service stand-in) once for the
+    /// test run, on a free port of 127.0.0.1, serving a temporary folder.
+    /// </summary>
+    internal static class StubServer
+    {
+        private static readonly Lazy<(string Root, string Url)> server = new Lazy<(string, string)>(Start);
+
+        public static string Root => server.Value.Root;
+
+        public static string Url => server.Value.Url;
+
+        private static (string, string) Start()
+        {
+            string root = TestUtils.NewTempDir();
+            string script = Path.Combine(TestUtils.RepoRoot, "stubs", "server", "stub_server.py");
+            var process = Process.Start(new ProcessStartInfo("python3", $"\"{script}\" \"{root}\"")
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+            });
+            AppDomain.CurrentDomain.ProcessExit += (s, e) => process.Kill();
+            string port = process.StandardOutput.ReadLine();
+            return (root, "http://127.0.0.1:" + port + "/");
+        }
+    }
+}
