@@ -1,6 +1,10 @@
 using System;
 using System.IO;
 using System.Threading;
+using System.Windows.Forms;
+
+// WinForms under Mono and the static settings of the parts are shared, so tests run one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Zennorio.Tests
 {
@@ -36,5 +40,27 @@ namespace Zennorio.Tests
             }
             return true;
         }
+    
+        /// <summary>Runs the form's message loop on a thread of its own until the form closes.</summary>
+        public static Thread RunOnUiThread(Form form)
+        {
+            var shown = new ManualResetEventSlim();
+            form.Shown += (s, e) => shown.Set();
+            var ui = new Thread(() => Application.Run(form));
+            ui.SetApartmentState(ApartmentState.STA);
+            ui.Start();
+            if (!shown.Wait(20000))
+                throw new TimeoutException("The form was not shown.");
+            return ui;
+        }
+
+        /// <summary>Closes a form that runs on its own UI thread and waits for the thread.</summary>
+        public static void CloseOnUiThread(Form form, Thread ui)
+        {
+            form.Invoke(new Action(form.Close));
+            ui.Join(20000);
+        }
+
+        public static T Find<T>(Control parent, string name) where T : Control => (T)parent.Controls.Find(name, true)[0];
     }
 }
