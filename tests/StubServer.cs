@@ -18,6 +18,10 @@ namespace Zennorio.Tests
 
         private static (string, string) Start()
         {
+            // Mono allows two connections a host by default, and a failed request's connection is
+            // only freed when collected, so later requests to the stand-in could wait past the
+            // updater's two-second timeout.
+            System.Net.ServicePointManager.DefaultConnectionLimit = 64;
             string root = TestUtils.NewTempDir();
             string script = Path.Combine(TestUtils.RepoRoot, "stubs", "server", "stub_server.py");
             var process = Process.Start(new ProcessStartInfo("python3", $"\"{script}\" \"{root}\"")

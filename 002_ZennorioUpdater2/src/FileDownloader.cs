@@ -214,7 +214,7 @@ namespace Zennorio.Updater2
                         if (!string.Equals(tempFilePath, downloadingFilePath, StringComparison.OrdinalIgnoreCase))
                         {
                             if (tempFilePath.EndsWith(".part", StringComparison.OrdinalIgnoreCase) ||
-                                tempFilePath.EndsWith(".exe") && tempFilePath.IndexOf("setup", StringComparison.OrdinalIgnoreCase) != -1)
+                                tempFilePath.EndsWith(".exe") && Path.GetFileName(tempFilePath).IndexOf("setup", StringComparison.OrdinalIgnoreCase) != -1)
                             {
                                 TryDelete(tempFilePath);
                             }
@@ -382,11 +382,8 @@ namespace Zennorio.Updater2
                         fileStream.Write(buffer, 0, read);
                         fileStream.Flush(true);
 
-                        if (progress != null)
-                        {
-                            DownloadProgress downloadProgress = calculator.OnProgress(read);
-                            progress.Report(downloadProgress);
-                        }
+                        DownloadProgress downloadProgress = calculator.OnProgress(read);
+                        progress?.Report(downloadProgress);
                     }
 
                     // Compares the total downloaded against the expected total, so a connection

@@ -305,7 +305,7 @@ namespace Zennorio.Updater2.Gui
                     if (currentAppVersion == null)
                         currentAppVersion = latestInstaller.Version;
 
-                    app.LogWarning($"Succesful download of update.json file. Current version: {currentAppVersion}. Installing: {latestInstaller.Version}.");
+                    app.LogWarning($"Succesful download of update.json file. Current version: {currentAppVersion}. Installing: {latestInstaller.Version}.", null);
                     this.changelog = changelog;
                     this.latestInstaller = latestInstaller;
                     OnUpdateJsonDownloaded();
@@ -376,7 +376,7 @@ namespace Zennorio.Updater2.Gui
                 {
                     bool downloadSuccess;
                     Exception downloadEx = null;
-                    try { downloadSuccess = FileDownloader.Download(latestInstaller.Mirrors, downloadPath, cts.Token, md5: latestInstaller.MD5, progress: progress, maximumAttempts: 3); }
+                    try { downloadSuccess = FileDownloader.Download(latestInstaller.Mirrors, downloadPath, cts.Token, md5: latestInstaller.MD5, progress: progress, maxRetries: 3); }
                     catch (Exception ex)
                     {
                         downloadEx = ex;
@@ -512,7 +512,7 @@ namespace Zennorio.Updater2.Gui
                 {
                     TimeSpan timeRemainingEst = progress.EstimatedTimeRemaining + TimeSpan.FromSeconds(1);
                     if (timeRemainingEst.TotalMinutes >= 60)
-                        downloadControl.Time = string.Format(CultureInfo.CurrentCulture, Translations.GetTranslation(app, "Updater", "TimeRemaining_HourMinute"), timeRemainingEst.Hours, timeRemainingEst.Minutes);
+                        downloadControl.Time = string.Format(CultureInfo.CurrentCulture, Translations.GetTranslation(app, "Updater", "TimeRemaining_HourMinute"), (int)timeRemainingEst.TotalHours, timeRemainingEst.Minutes);
                     else
                         downloadControl.Time = string.Format(CultureInfo.CurrentCulture, Translations.GetTranslation(app, "Updater", "TimeRemaining_MinuteSecond"), timeRemainingEst.Minutes, timeRemainingEst.Seconds);
                 }
