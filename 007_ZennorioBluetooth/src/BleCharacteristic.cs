@@ -77,9 +77,10 @@ namespace Zennorio.Bluetooth
             // device dropped.
             try
             {
-                // Subscribers are cleared before the descriptor write, so they are detached even
-                // if that write throws.
+                // Subscribers and the ValueChanged handler are detached before the descriptor
+                // write, so they are detached even if that write throws.
                 Notify = null;
+                characteristic.ValueChanged -= OnValueChanged;
                 await characteristic.WriteClientCharacteristicConfigurationDescriptorAsync(GattClientCharacteristicConfigurationDescriptorValue.None);
             }
             finally

@@ -187,11 +187,11 @@ namespace Zennorio.Bluetooth
         /// The radio state is shared by all listeners and updated both when the first listener is
         /// added and on each restart tick.
         /// </summary>
-        private static bool LastHasBluetoothRadio => Get(ref _lastHasBluetoothRadio);
+        private static bool LastHasBluetoothRadio => BtUtils.Get(ref _lastHasBluetoothRadio);
 
         private static void SetLastHasBluetoothRadio(bool newValue, out bool valueChanged)
         {
-            var oldValue = Set(ref _lastHasBluetoothRadio, newValue);
+            var oldValue = BtUtils.Set(ref _lastHasBluetoothRadio, newValue);
             valueChanged = oldValue != newValue;
         }
 

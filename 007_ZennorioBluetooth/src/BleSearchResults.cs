@@ -38,7 +38,6 @@ namespace Zennorio.Bluetooth
             SearchStopped = null;
 
             GC.Collect();
-            GC.WaitForFullGCComplete();
             GC.WaitForPendingFinalizers();
         }
         
@@ -281,7 +280,7 @@ namespace Zennorio.Bluetooth
             BleScannerSingleton.Instance.AddListener(listener);
 
             // Ticks at once so subscribers get the current state without waiting a full interval.
-            contentChangedTimer.Restart(executeImmediately: true);
+            contentChangedTimer.Restart(delayBeforeFirstTick: false);
         }
 
         public void StopSearch()
@@ -358,7 +357,7 @@ namespace Zennorio.Bluetooth
                 // pending change is reported immediately.
                 if (contentChangedTimer.IsRunning)
                 {
-                    contentChangedTimer.Restart(executeImmediately: true);
+                    contentChangedTimer.Restart(delayBeforeFirstTick: false);
                 }
             }
         }

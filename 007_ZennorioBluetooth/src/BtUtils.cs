@@ -21,7 +21,7 @@ namespace Zennorio.Bluetooth
         /// value other than 1 reads as false.
         /// </summary>
         internal static bool Get(
-            ref int field
+            this ref int field
         ) => Convert(
             Interlocked.CompareExchange(
                 ref field,
@@ -34,7 +34,7 @@ namespace Zennorio.Bluetooth
         /// flag.
         /// </summary>
         internal static bool Set(
-            ref int field,
+            this ref int field,
             bool newValue
         ) => Convert(
             Interlocked.Exchange(
@@ -48,7 +48,7 @@ namespace Zennorio.Bluetooth
         /// the swap.
         /// </summary>
         internal static bool TrySet(
-            ref int field,
+            this ref int field,
             bool newValue,
             bool ifEquals
         ) {

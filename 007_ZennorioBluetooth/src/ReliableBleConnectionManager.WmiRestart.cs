@@ -40,7 +40,7 @@ namespace Zennorio.Bluetooth
       if (!btRadioCycleTimer.IsRunning)
       {
         RaiseDebugLog("Starting Bluetooth radio cycling timer.");
-        btRadioCycleTimer.Restart(immediate: true);
+        btRadioCycleTimer.Restart(delayBeforeFirstTick: false);
       }
     }
 

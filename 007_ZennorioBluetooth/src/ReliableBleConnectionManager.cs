@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Diagnostics;
+using System.Linq;
 using Zennorio.Bluetooth.Reflection;
 using Zennorio.Utils;
 
@@ -323,7 +324,7 @@ namespace Zennorio.Bluetooth
       }
 
       // Polls right away and then every 500 ms until the radio appears.
-      btRadioCheckTimer.Restart(immediate: true);
+      btRadioCheckTimer.Restart(delayBeforeFirstTick: false);
     }
 
     void StopBtRadioCheck()
@@ -637,7 +638,7 @@ namespace Zennorio.Bluetooth
         {
           try
           {
-            newDevice = await BleDevice.CreateFromBluetoothAddressAsync(thisAddress!);
+            newDevice = await BleDevice.ConnectAsync(BluetoothAddress.ToUInt64(thisAddress!), config.LogPrefix);
             // Throws when the device is null or not connected.
             if (!newDevice?.IsConnected != false)
             {
@@ -654,7 +655,7 @@ namespace Zennorio.Bluetooth
             {
             }
             newDevice = null;
-            RaiseDebugLog("Device.CreateFromBluetoothAddressAsync() failed: " + ex.Message);
+            RaiseDebugLog("BleDevice.ConnectAsync() failed: " + ex.Message);
             await ConnectingFailedDelayAsync();
           }
         }
@@ -665,21 +666,20 @@ namespace Zennorio.Bluetooth
         {
           try
           {
-            RaiseDebugLog($"Reading {nameof(BleDevice)}.{nameof(BleDevice.ServiceUuidList)} ...");
-            var svcs = newDevice!.ServiceUuidList;
-            RaiseDebugLog($"Read {nameof(BleDevice)}.{nameof(BleDevice.ServiceUuidList)}.");
+            RaiseDebugLog($"Reading {nameof(BleDevice)}.{nameof(BleDevice.Services)} ...");
+            await newDevice!.GetSingleServiceOnlyAsync(config.NotifyCharacteristicService);
+            var svcs = newDevice.Services;
+            RaiseDebugLog($"Read {nameof(BleDevice)}.{nameof(BleDevice.Services)}.");
 
-            // If svcs is null, this loop throws before the null check below; the outer catch then
-            // handles it.
-            foreach (var svc in svcs!)
+            foreach (var svc in svcs)
             {
-              RaiseDebugLog($"{nameof(BleDevice)}.{nameof(BleDevice.ServiceUuidList)} element: {svc}");
+              RaiseDebugLog($"{nameof(BleDevice)}.{nameof(BleDevice.Services)} element: {svc}");
             }
-            if (svcs == null || svcs.Count == 0)
+            if (svcs.Count == 0)
             {
-              RaiseDebugLog($"{nameof(BleDevice)}.{nameof(BleDevice.ServiceUuidList)} (1): dispose ...");
+              RaiseDebugLog($"{nameof(BleDevice)}.{nameof(BleDevice.Services)} (1): dispose ...");
               newDevice?.Dispose();
-              RaiseDebugLog($"{nameof(BleDevice)}.{nameof(BleDevice.ServiceUuidList)} (1): dispose success.");
+              RaiseDebugLog($"{nameof(BleDevice)}.{nameof(BleDevice.Services)} (1): dispose success.");
               newDevice = null;
 
               await ConnectingFailedDelayAsync();
@@ -690,21 +690,22 @@ namespace Zennorio.Bluetooth
             {
               try
               {
-                var characteristicUuids = service?.Characteristics();
+                await service!.GetSingleCharacteristicOnlyAsync(config.NotifyCharacteristic);
+                var characteristics = service.Characteristics;
                 RaiseDebugLog(
-                    $"{nameof(service)}.{nameof(IBleService.Characteristics)}() returns: " +
-                    (characteristicUuids == null ? "<null>" : characteristicUuids.Count.ToString())
+                    $"{nameof(service)}.{nameof(IBleService.Characteristics)} returns: " +
+                    (characteristics == null ? "<null>" : characteristics.Count.ToString())
                     );
 
-                return characteristicUuids?.Find(IsSameCharacteristicGuid);
+                return characteristics?.FirstOrDefault(IsSameCharacteristicGuid);
               }
               catch (Exception ex)
               {
                 try
                 {
-                  RaiseDebugLog($"{nameof(BleDevice)}.{nameof(BleDevice.ServiceUuidList)} (2): exception " + ex.Message);
+                  RaiseDebugLog($"{nameof(BleDevice)}.{nameof(BleDevice.Services)} (2): exception " + ex.Message);
                   newDevice?.Dispose();
-                  RaiseDebugLog($"{nameof(BleDevice)}.{nameof(BleDevice.ServiceUuidList)} (2): dispose success.");
+                  RaiseDebugLog($"{nameof(BleDevice)}.{nameof(BleDevice.Services)} (2): dispose success.");
                 }
                 catch
                 {
@@ -716,24 +717,22 @@ namespace Zennorio.Bluetooth
               return null;
             }
 
-            IBleService? theService = newDevice!.Services().Find(IsSameServiceGuid);
+            IBleService? theService = svcs.FirstOrDefault(IsSameServiceGuid);
             IBleCharacteristic? theCharacteristic = await getCharacteristic(theService);
 
             if (theCharacteristic == null)
             {
-              RaiseDebugLog($"{nameof(BleDevice)}.{nameof(BleDevice.ServiceUuidList)} (3): dispose ...");
+              RaiseDebugLog($"{nameof(BleDevice)}.{nameof(BleDevice.Services)} (3): dispose ...");
               newDevice?.Dispose();
-              RaiseDebugLog($"{nameof(BleDevice)}.{nameof(BleDevice.ServiceUuidList)} (3): dispose success.");
+              RaiseDebugLog($"{nameof(BleDevice)}.{nameof(BleDevice.Services)} (3): dispose success.");
               newDevice = null;
 
               await ConnectingFailedDelayAsync();
               return null;
             }
 
-            if (!theCharacteristic.SetNotify(OnCharacteristicNotify))
-            {
-              RaiseDebugLog("characteristic.SetNotify failed");
-            }
+            theCharacteristic.Notify += OnCharacteristicNotify;
+            await theCharacteristic.SubscribeToNotifyAsync();
 
             // Stores the device only if the slot is empty, so a concurrent attempt cannot leak or
             // replace a device.
@@ -768,11 +767,21 @@ namespace Zennorio.Bluetooth
           return null;
         }
 
-        // Skips the service lookup only when a device exists but reports it is not connected. A
-        // null device goes on to fail inside getService.
-        if (newDevice?.IsConnected != false)
+        // The service lookup runs only for a device that connected.
+        BleDevice? connectedDevice = newDevice?.IsConnected == true ? await getService() : null;
+        if (connectedDevice != null)
         {
-          await getService();
+          // The no-data watchdog: each notification pushes its cancel time forward.
+          var noDataTimeout = new CancellationTokenSource();
+          noDataTimeout.Token.Register(() => Task.Run(OnNoDataTimeout));
+          SetNoDataTimeout(noDataTimeout);
+          ResetNoDataTimeout();
+          ChangeStatusTo(BtManagerStatus.Connected, expectedOldStatus: BtManagerStatus.Reconnecting);
+        }
+        else if (!IsDisposed && Status == BtManagerStatus.Reconnecting)
+        {
+          // A failed attempt (already followed by its delay) tries again, or searches again.
+          ChangeStatusTo(GetReconnectInitialStatus(), expectedOldStatus: BtManagerStatus.Reconnecting, force: true);
         }
       }
       catch (Exception ex)
@@ -802,7 +811,6 @@ namespace Zennorio.Bluetooth
 
       // Forces finalization so released device handles are collected before a reconnect.
       GC.Collect();
-      GC.WaitForFullGCComplete();
       GC.WaitForPendingFinalizers();
     }
 
@@ -1063,7 +1071,7 @@ namespace Zennorio.Bluetooth
     Tuple<string?, string?>? _lastDeviceInfo;
 
     /// <inheritdoc />
-    public (string? address, string? name) LastDeviceInfo
+    public (string? DeviceId, string? DeviceName) LastDeviceInfo
     {
       get
       {

@@ -24,17 +24,17 @@ namespace Zennorio.Bluetooth
             }
         }
 
-        internal void CatchAll(Action action, string exceptionMessage)
+        internal void CatchAll(Action run, string failMesage)
         {
             // A null action is skipped and records nothing.
-            if (action == null) return;
+            if (run == null) return;
             try
             {
-                action();
+                run();
             }
             catch (Exception ex)
             {
-                this.CollectError(exceptionMessage, ex);
+                this.CollectError(failMesage, ex);
             }
         }
 
