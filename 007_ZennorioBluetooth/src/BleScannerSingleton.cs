@@ -8,13 +8,14 @@ namespace Zennorio.Bluetooth
 
     public class BleScannerSingleton : IBleScannerSingleton
     {
-        public static readonly BleScannerSingleton Instance = new BleScannerSingleton();
-
         /// <summary>
         /// Every listener gets this timeout on each 1 s removal tick.
         /// </summary>
         private static readonly TimeSpan DeviceRemovalTimeout = TimeSpan.FromSeconds(30.0);
         private static readonly TimeSpan DeviceRemovalCheckInterval = TimeSpan.FromSeconds(1.0);
+
+        // Declared after the intervals, since static fields are initialized in order.
+        public static readonly BleScannerSingleton Instance = new BleScannerSingleton();
         
         private readonly object syncLock = new object();
         private readonly List<ListenerKnownDevices> listeners = new List<ListenerKnownDevices>();
