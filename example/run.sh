@@ -22,7 +22,6 @@ JSON
 cat > "$root/app/changelog.json" <<JSON
 [ { "version": "1.1", "date": "2026-12-01", "text": { "en-US": "The example's new release." } } ]
 JSON
-export MONO_IOMAP=all
 run() { if [ -n "${DISPLAY:-}" ]; then mono "$@"; else xvfb-run -a mono "$@"; fi; }
 case "${1:-}" in
   update) run "$bin/Example.exe" update "$url/app/update.json" ;;
