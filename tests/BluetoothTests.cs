@@ -153,7 +153,7 @@ namespace Zennorio.Tests
                 manager.LastDeviceInfoChanged += () => infoChanges++;
                 manager.Start();
                 Assert.True(TestUtils.WaitUntil(() => manager.IsReachable, 20000));
-                Assert.Equal("Heart sensor", manager.LastDeviceInfo.DeviceName);
+                Assert.True(TestUtils.WaitUntil(() => manager.LastDeviceInfo.DeviceName == "Heart sensor"));
                 Assert.True(infoChanges > 0);
                 NotifyUntilReceived(values, 80);
 
@@ -184,7 +184,7 @@ namespace Zennorio.Tests
             {
                 manager.Start();
                 Assert.True(TestUtils.WaitUntil(() => manager.IsReachable, 20000));
-                Assert.Equal("a1:b2:c3:d4:e5:f6", manager.LastDeviceInfo.DeviceId);
+                Assert.True(TestUtils.WaitUntil(() => manager.LastDeviceInfo.DeviceId == "a1:b2:c3:d4:e5:f6"));
                 NotifyUntilReceived(values, 90);
 
                 // No data for the timeout: the device is searched for and connected again.

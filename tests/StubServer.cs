@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
 
 namespace Zennorio.Tests
 {
@@ -22,6 +23,10 @@ namespace Zennorio.Tests
             // only freed when collected, so later requests to the stand-in could wait past the
             // updater's two-second timeout.
             System.Net.ServicePointManager.DefaultConnectionLimit = 64;
+            // Each update.json download also parks a thread-pool thread for its two-second
+            // timeout, and Mono adds pool threads slowly: more from the start keep the downloads
+            // of a busy test run within that timeout.
+            System.Threading.ThreadPool.SetMinThreads(64, 64);
             string root = TestUtils.NewTempDir();
             string script = Path.Combine(TestUtils.RepoRoot, "stubs", "server", "stub_server.py");
             var process = Process.Start(new ProcessStartInfo("python3", $"\"{script}\" \"{root}\"")
@@ -30,8 +35,18 @@ namespace Zennorio.Tests
                 RedirectStandardOutput = true,
             });
             AppDomain.CurrentDomain.ProcessExit += (s, e) => process.Kill();
-            string port = process.StandardOutput.ReadLine();
-            return (root, "http://127.0.0.1:" + port + "/");
+            string url = "http://127.0.0.1:" + process.StandardOutput.ReadLine() + "/";
+            // The first request of a process sets up Mono's web stack, which takes long enough to
+            // eat into the updater's two-second timeout: it is made here, before the tests.
+            try
+            {
+                new WebClient().DownloadString(url);
+            }
+            catch (WebException)
+            {
+                // 404 for the folder: the server answers.
+            }
+            return (root, url);
         }
     }
 }

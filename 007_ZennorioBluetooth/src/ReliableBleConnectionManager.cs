@@ -180,8 +180,10 @@ namespace Zennorio.Bluetooth
       {
         RaiseDebugLog($"{oldStatus} --> {newStatus}", file: file, member: member, line: line);
         OnLeavingStatus(oldStatus, newStatus);
-        OnEnteringStatus(newStatus);
+        // Raised before the new status's work starts, since that work (a connection attempt) can
+        // move on to the next status from another thread, whose event must come after this one.
         RaiseStatusChanged(newStatus);
+        OnEnteringStatus(newStatus);
         return true;
       }
 
