@@ -614,7 +614,8 @@ namespace Zennorio.Bluetooth
 
     /// <summary>
     /// The method is async void, so errors must be caught inside. After an awaited step the status
-    /// may have changed; failures only log and wait 2 s, leaving the status at Reconnecting.
+    /// may have changed; a failure logs, waits 2 s and tries again (or searches again) while the
+    /// status is still Reconnecting; a success enters Connected.
     /// </summary>
     async void ConnectToDevice()
     {
