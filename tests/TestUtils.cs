@@ -40,7 +40,7 @@ namespace Zennorio.Tests
             }
             return true;
         }
-    
+
         /// <summary>Runs the form's message loop on a thread of its own until the form closes.</summary>
         public static Thread RunOnUiThread(Form form)
         {
