@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Windows.Devices.Bluetooth.GenericAttributeProfile;
 using Windows.Devices.Bluetooth.Simulation;
@@ -75,11 +76,13 @@ namespace Zennorio.Tests
                 notifying.Notify += onNotify;
                 await notifying.SubscribeToNotifyAsync();
                 measurement.Notify(new byte[] { 0, 70 });
+                Assert.True(TestUtils.WaitUntil(() => received.Count == 1));
                 await notifying.UnsubscribeFromNotifyAsync();
                 measurement.Notify(new byte[] { 0, 71 });
                 notifying.Notify += onNotify;
                 await notifying.SubscribeToNotifyAsync();
                 measurement.Notify(new byte[] { 0, 72 });
+                Assert.True(TestUtils.WaitUntil(() => received.Count == 2));
                 Assert.Equal(new byte[] { 70, 72 }, received);
 
                 location.ReadProtocolError = 0x05;
@@ -120,11 +123,11 @@ namespace Zennorio.Tests
             }
         }
 
-        private static ReliableBleConnectionManager NewManager(BleConnectionConfig config, List<BtManagerStatus> statuses, List<byte> values)
+        private static ReliableBleConnectionManager NewManager(BleConnectionConfig config, List<BtManagerStatus> statuses, List<byte> values, Guid? characteristic = null)
         {
             config.LogPrefix = "[manager]";
             config.NotifyCharacteristicService = HeartRate;
-            config.NotifyCharacteristic = Measurement;
+            config.NotifyCharacteristic = characteristic ?? Measurement;
             ReliableBleConnectionManager manager = ReliableBleConnectionManager.From(config);
             manager.StatusChanged += status => { lock (statuses) statuses.Add(status); };
             manager.Notify += (time, value) => { lock (values) values.Add(value.ToArray()[1]); };
@@ -143,31 +146,58 @@ namespace Zennorio.Tests
         {
             var statuses = new List<BtManagerStatus>();
             var values = new List<byte>();
+            var infoAtStatus = new List<(BtManagerStatus, string, string)>();
             int infoChanges = 0;
             using (ReliableBleConnectionManager manager = NewManager(new BleConnectionConfig
             {
                 DeviceConnectOption = BleConnectionConfig.ConnectOption.DeviceAddress,
                 DeviceAddress = "A1:B2:C3:D4:E5:F6",
+                NoDataTimeout = TimeSpan.FromSeconds(2),
             }, statuses, values))
             {
                 manager.LastDeviceInfoChanged += () => infoChanges++;
+                manager.StatusChanged += status => { lock (infoAtStatus) infoAtStatus.Add((status, manager.LastDeviceInfo.DeviceId, manager.LastDeviceInfo.DeviceName)); };
                 manager.Start();
                 Assert.True(TestUtils.WaitUntil(() => manager.IsReachable, 20000));
-                Assert.True(TestUtils.WaitUntil(() => manager.LastDeviceInfo.DeviceName == "Heart sensor"));
                 Assert.True(infoChanges > 0);
                 NotifyUntilReceived(values, 80);
+
+                peripheral.Name = "Renamed sensor";
+                Assert.True(TestUtils.WaitUntil(() => manager.LastDeviceInfo.DeviceName == "Renamed sensor"));
+
+                // No data for the timeout: the address is connected to again.
+                Assert.True(TestUtils.WaitUntil(() => { lock (statuses) return statuses.Count(s => s == BtManagerStatus.Connected) == 2; }, 20000));
+                NotifyUntilReceived(values, 81);
 
                 peripheral.IsInRange = false;
                 Assert.True(TestUtils.WaitUntil(() => manager.Status == BtManagerStatus.Reconnecting));
                 peripheral.IsInRange = true;
                 Assert.True(TestUtils.WaitUntil(() => manager.IsReachable, 20000));
-                NotifyUntilReceived(values, 81);
+                NotifyUntilReceived(values, 82);
 
                 manager.Stop();
                 Assert.Equal(BtManagerStatus.None, manager.Status);
             }
-            Assert.Equal(new[] { BtManagerStatus.Reconnecting, BtManagerStatus.Connected, BtManagerStatus.Reconnecting }, statuses.Take(3).ToArray());
-            Assert.Equal(BtManagerStatus.None, statuses.Last());
+            Assert.Equal(new[] { BtManagerStatus.Reconnecting, BtManagerStatus.Connected, BtManagerStatus.Reconnecting, BtManagerStatus.Connected }, statuses.Take(4).ToArray());
+            Assert.Equal((BtManagerStatus.Connected, "a1:b2:c3:d4:e5:f6", "Heart sensor"), infoAtStatus[1]);
+            Assert.Equal((BtManagerStatus.None, null, null), infoAtStatus.Last());
+        }
+
+        [Fact]
+        public void ManagerStaysConnectedWhenSubscribingFails()
+        {
+            var logs = new List<string>();
+            using (ReliableBleConnectionManager manager = NewManager(new BleConnectionConfig
+            {
+                DeviceConnectOption = BleConnectionConfig.ConnectOption.DeviceAddress,
+                DeviceAddress = "A1:B2:C3:D4:E5:F6",
+            }, new List<BtManagerStatus>(), new List<byte>(), characteristic: Location))
+            {
+                manager.DebugLog += (message, exception, file, member, line) => { if (exception is BluetoothException) lock (logs) logs.Add(message); };
+                manager.Start();
+                Assert.True(TestUtils.WaitUntil(() => manager.IsReachable, 20000));
+                Assert.Contains("[manager] characteristic.SetNotify failed", logs);
+            }
         }
 
         [Fact]
@@ -219,6 +249,25 @@ namespace Zennorio.Tests
             }
             using (IBtClassicDevice printerAgain = await FindClassicDevice("Printer"))
                 Assert.True(printerAgain.IsPaired);
+        }
+
+        [Fact]
+        public void ClassicDeviceWatcherReportsADeviceLeavingRange()
+        {
+            SimulatedClassicDevice scale = SimulatedBluetooth.AddClassicDevice(0x010203040506, "Scale", DevicePairingKinds.ConfirmOnly);
+            BtClassicDevice removed = null;
+            using (DeviceWatcherHelper<BtClassicDevice> watcher = DeviceWatcherHelper.CreateBtClassicWatcher())
+            {
+                var found = new ManualResetEventSlim();
+                watcher.DeviceUpdated += device => found.Set();
+                watcher.DeviceRemoved += device => removed = device;
+                watcher.Start(continuousSearch: true);
+                Assert.True(found.Wait(10000));
+
+                scale.IsInRange = false;
+                Assert.True(TestUtils.WaitUntil(() => removed != null));
+                Assert.Equal("01:02:03:04:05:06", removed.BluetoothAddressString);
+            }
         }
 
         private static async Task<IBtClassicDevice> FindClassicDevice(string name)

@@ -180,10 +180,8 @@ namespace Zennorio.Bluetooth
       {
         RaiseDebugLog($"{oldStatus} --> {newStatus}", file: file, member: member, line: line);
         OnLeavingStatus(oldStatus, newStatus);
-        // Raised before the new status's work starts, since that work (a connection attempt) can
-        // move on to the next status from another thread, whose event must come after this one.
-        RaiseStatusChanged(newStatus);
         OnEnteringStatus(newStatus);
+        RaiseStatusChanged(newStatus);
         return true;
       }
 
@@ -735,7 +733,14 @@ namespace Zennorio.Bluetooth
             }
 
             theCharacteristic.Notify += OnCharacteristicNotify;
-            await theCharacteristic.SubscribeToNotifyAsync();
+            try
+            {
+              await theCharacteristic.SubscribeToNotifyAsync();
+            }
+            catch (Exception ex)
+            {
+              RaiseDebugLog("characteristic.SetNotify failed", ex);
+            }
 
             // Stores the device only if the slot is empty, so a concurrent attempt cannot leak or
             // replace a device.
@@ -913,6 +918,7 @@ namespace Zennorio.Bluetooth
 
         // Time for a new BLE search.
         RaiseErrorLog("No data timeout!");
+        StopUsingConnection();
         var newStatus = GetReconnectInitialStatus(useInitialDeviceAddress: false);
         ChangeStatusTo(newStatus);
       }

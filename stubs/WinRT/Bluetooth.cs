@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using Windows.Devices.Bluetooth.GenericAttributeProfile;
 using Windows.Devices.Bluetooth.Simulation;
 using Windows.Devices.Enumeration;
@@ -39,6 +40,8 @@ namespace Windows.Devices.Bluetooth
     public sealed class BluetoothLEDevice : IDisposable
     {
         private const string IdPrefix = "BluetoothLE#BluetoothLE";
+        /// <summary>How long a connection takes to come up, as a real link does.</summary>
+        private static readonly TimeSpan ConnectionTime = TimeSpan.FromMilliseconds(200);
         private readonly SimulatedPeripheral peripheral;
 
         private BluetoothLEDevice(SimulatedPeripheral peripheral)
@@ -55,13 +58,19 @@ namespace Windows.Devices.Bluetooth
         }
 
         public static IAsyncOperation<BluetoothLEDevice> FromBluetoothAddressAsync(ulong bluetoothAddress) =>
-            AsyncOperation<BluetoothLEDevice>.Run(() => Connect(SimulatedBluetooth.FindReachablePeripheral(bluetoothAddress)));
+            Connect(() => SimulatedBluetooth.FindReachablePeripheral(bluetoothAddress));
 
         public static IAsyncOperation<BluetoothLEDevice> FromIdAsync(string deviceId) =>
-            AsyncOperation<BluetoothLEDevice>.Run(() => Connect(SimulatedBluetooth.Snapshot(SimulatedBluetooth.Peripherals)
-                .FirstOrDefault(p => deviceId == IdPrefix + SimulatedBluetooth.AddressToString(p.Address) && p.IsInRange && SimulatedBluetooth.IsRadioOn)));
+            Connect(() => SimulatedBluetooth.Snapshot(SimulatedBluetooth.Peripherals)
+                .FirstOrDefault(p => deviceId == IdPrefix + SimulatedBluetooth.AddressToString(p.Address) && p.IsInRange && SimulatedBluetooth.IsRadioOn));
 
-        private static BluetoothLEDevice Connect(SimulatedPeripheral peripheral) => peripheral == null ? null : new BluetoothLEDevice(peripheral);
+        private static IAsyncOperation<BluetoothLEDevice> Connect(Func<SimulatedPeripheral> findPeripheral) =>
+            AsyncOperation<BluetoothLEDevice>.Run(() =>
+            {
+                Thread.Sleep(ConnectionTime);
+                SimulatedPeripheral peripheral = findPeripheral();
+                return peripheral == null ? null : new BluetoothLEDevice(peripheral);
+            });
 
         public BluetoothConnectionStatus ConnectionStatus { get; private set; } = BluetoothConnectionStatus.Connected;
 
@@ -87,6 +96,8 @@ namespace Windows.Devices.Bluetooth
                 : new GattDeviceServicesResult(GattCommunicationStatus.Unreachable, new GattDeviceService[0]));
 
         internal bool IsConnected => ConnectionStatus == BluetoothConnectionStatus.Connected;
+
+        internal void OnNameChanged() => SimulatedBluetooth.Raise(() => NameChanged?.Invoke(this, null));
 
         internal void Drop()
         {

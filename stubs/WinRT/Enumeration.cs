@@ -2,6 +2,7 @@
 // reports the simulated classic devices.
 using System;
 using System.Collections.Generic;
+using System.Threading;
 using System.Threading.Tasks;
 using Windows.Devices.Bluetooth.Simulation;
 using Windows.Foundation;
@@ -224,12 +225,14 @@ namespace Windows.Devices.Enumeration
     }
 
     /// <summary>
-    /// Reports each simulated classic device (Added, then Updated with its address and pairing
-    /// state), then EnumerationCompleted; Stopped follows Stop. Events come one at a time, on the
-    /// thread pool.
+    /// Reports each simulated classic device in range (Added, then Updated with its address and
+    /// pairing state), then, once the inquiry time is over, EnumerationCompleted; Removed when a
+    /// device goes out of range while it runs; Stopped follows Stop. Events come on the thread pool.
     /// </summary>
     public sealed class DeviceWatcher
     {
+        /// <summary>How long an inquiry goes on after the devices in range have answered, as on a real radio.</summary>
+        private static readonly TimeSpan InquiryTime = TimeSpan.FromSeconds(2);
         private readonly object eventLock = new object();
         private Task running = Task.CompletedTask;
 
@@ -248,6 +251,8 @@ namespace Windows.Devices.Enumeration
                 if (Status == DeviceWatcherStatus.Started || Status == DeviceWatcherStatus.EnumerationCompleted || Status == DeviceWatcherStatus.Stopping)
                     throw new InvalidOperationException("The watcher is already started.");
                 Status = DeviceWatcherStatus.Started;
+                lock (SimulatedBluetooth.Sync)
+                    SimulatedBluetooth.RunningDeviceWatchers.Add(this);
                 running = running.ContinueWith(_ => Enumerate());
             }
         }
@@ -258,16 +263,27 @@ namespace Windows.Devices.Enumeration
             {
                 if (Status != DeviceWatcherStatus.Started || !SimulatedBluetooth.IsRadioOn)
                     break;
+                if (!device.IsInRange)
+                    continue;
                 Added?.Invoke(this, DeviceInformation.From(device));
                 Updated?.Invoke(this, DeviceInformation.UpdateOf(device));
             }
             lock (eventLock)
             {
+                // Stop ends the inquiry early.
+                if (Status == DeviceWatcherStatus.Started)
+                    Monitor.Wait(eventLock, InquiryTime);
                 if (Status != DeviceWatcherStatus.Started)
                     return;
                 Status = DeviceWatcherStatus.EnumerationCompleted;
             }
             EnumerationCompleted?.Invoke(this, null);
+        }
+
+        internal void OnRemoved(SimulatedClassicDevice device)
+        {
+            if (Status == DeviceWatcherStatus.Started || Status == DeviceWatcherStatus.EnumerationCompleted)
+                SimulatedBluetooth.Raise(() => Removed?.Invoke(this, new DeviceInformationUpdate(device.Id, new Dictionary<string, object>())));
         }
 
         public void Stop()
@@ -277,8 +293,11 @@ namespace Windows.Devices.Enumeration
                 if (Status != DeviceWatcherStatus.Started && Status != DeviceWatcherStatus.EnumerationCompleted)
                     throw new InvalidOperationException("The watcher is not started.");
                 Status = DeviceWatcherStatus.Stopping;
+                Monitor.PulseAll(eventLock);
                 running = running.ContinueWith(_ =>
                 {
+                    lock (SimulatedBluetooth.Sync)
+                        SimulatedBluetooth.RunningDeviceWatchers.Remove(this);
                     Status = DeviceWatcherStatus.Stopped;
                     Stopped?.Invoke(this, null);
                 });

@@ -13,7 +13,6 @@ namespace Windows.Foundation
 
     public interface IAsyncOperation<TResult>
     {
-        TResult GetResults();
     }
 
     internal class AsyncOperation<TResult> : IAsyncOperation<TResult>
@@ -21,8 +20,6 @@ namespace Windows.Foundation
         internal AsyncOperation(Task<TResult> task) => Task = task;
 
         internal Task<TResult> Task { get; }
-
-        public TResult GetResults() => Task.Result;
 
         /// <summary>An operation that completes on the thread pool, as the real ones do.</summary>
         internal static IAsyncOperation<TResult> Run(Func<TResult> func) => new AsyncOperation<TResult>(System.Threading.Tasks.Task.Run(func));

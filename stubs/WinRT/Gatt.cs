@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 using Windows.Devices.Bluetooth.Simulation;
 using Windows.Devices.Enumeration;
 using Windows.Foundation;
@@ -134,6 +135,8 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
         private const byte ReadNotPermitted = 0x02;
         private readonly BluetoothLEDevice device;
         private readonly SimulatedCharacteristic characteristic;
+        /// <summary>The notifications not yet delivered, one after another in their order.</summary>
+        private Task notifications = Task.CompletedTask;
 
         internal GattCharacteristic(BluetoothLEDevice device, SimulatedCharacteristic characteristic)
         {
@@ -188,8 +191,11 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
 
         internal void OnNotify(byte[] value)
         {
-            if (device.IsConnected)
-                ValueChanged?.Invoke(this, new GattValueChangedEventArgs(new Storage.Streams.Buffer(value.ToArray())));
+            if (!device.IsConnected)
+                return;
+            var args = new GattValueChangedEventArgs(new Storage.Streams.Buffer(value.ToArray()));
+            lock (SimulatedBluetooth.Sync)
+                notifications = notifications.ContinueWith(_ => ValueChanged?.Invoke(this, args));
         }
     }
 }

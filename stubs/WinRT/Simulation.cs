@@ -16,6 +16,7 @@ namespace Windows.Devices.Bluetooth.Simulation
         internal static readonly List<SimulatedPeripheral> Peripherals = new List<SimulatedPeripheral>();
         internal static readonly List<SimulatedClassicDevice> ClassicDevices = new List<SimulatedClassicDevice>();
         internal static readonly List<BluetoothLEAdvertisementWatcher> RunningWatchers = new List<BluetoothLEAdvertisementWatcher>();
+        internal static readonly List<DeviceWatcher> RunningDeviceWatchers = new List<DeviceWatcher>();
         private static bool isRadioOn = true;
 
         /// <summary>Whether the machine has a Bluetooth radio at all.</summary>
@@ -92,6 +93,7 @@ namespace Windows.Devices.Bluetooth.Simulation
     public class SimulatedPeripheral
     {
         private bool isInRange = true;
+        private string name;
         internal readonly List<SimulatedService> Services = new List<SimulatedService>();
         internal readonly List<BluetoothLEDevice> Connections = new List<BluetoothLEDevice>();
 
@@ -103,7 +105,17 @@ namespace Windows.Devices.Bluetooth.Simulation
 
         public ulong Address { get; }
 
-        public string Name { get; set; }
+        /// <summary>Its name; a new one reaches its connections.</summary>
+        public string Name
+        {
+            get => name;
+            set
+            {
+                name = value;
+                foreach (BluetoothLEDevice device in SimulatedBluetooth.Snapshot(Connections))
+                    device.OnNameChanged();
+            }
+        }
 
         public TimeSpan AdvertisingInterval { get; set; } = TimeSpan.FromMilliseconds(100);
 
@@ -185,6 +197,8 @@ namespace Windows.Devices.Bluetooth.Simulation
     /// <summary>A classic device that pairs with confirmation only, or with a PIN that must match.</summary>
     public class SimulatedClassicDevice
     {
+        private bool isInRange = true;
+
         internal SimulatedClassicDevice(ulong address, string name, DevicePairingKinds pairingKind, string pin)
         {
             Address = address;
@@ -202,6 +216,19 @@ namespace Windows.Devices.Bluetooth.Simulation
         public string Pin { get; }
 
         public bool IsPaired { get; internal set; }
+
+        /// <summary>Whether the device watchers find it; going out of range removes it from the running ones.</summary>
+        public bool IsInRange
+        {
+            get => isInRange;
+            set
+            {
+                isInRange = value;
+                if (!value)
+                    foreach (DeviceWatcher watcher in SimulatedBluetooth.Snapshot(SimulatedBluetooth.RunningDeviceWatchers))
+                        watcher.OnRemoved(this);
+            }
+        }
 
         internal string Id => "Bluetooth#Bluetooth" + SimulatedBluetooth.AddressToString(Address);
     }
