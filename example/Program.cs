@@ -50,7 +50,8 @@ namespace Example
                 if (exeName.EndsWith("_OnlineInstaller", StringComparison.OrdinalIgnoreCase))
                 {
                     OnlineInstallerInfo.UpdateServerUrlOverride = args.Length > 0 ? args[0] : null;
-                    Console.WriteLine(UpdaterForm.ShowOnlineInstaller(Path.Combine(DataDir, "downloads"), new App(), DataDir, showAsMainForm: true));
+                    // The dialog itself shows the outcome; in this mode the call returns UserCancelled.
+                    UpdaterForm.ShowOnlineInstaller(Path.Combine(DataDir, "downloads"), new App(), DataDir, showAsMainForm: true);
                     return 0;
                 }
                 switch (args.Length == 0 ? null : args[0])

@@ -10,7 +10,7 @@ bin=example/bin/Debug/net48
 root=$(mktemp -d)
 python3 stubs/server/stub_server.py "$root" > "$root/port" &
 server=$!
-trap 'kill $server' EXIT
+trap 'kill $server; rm -rf "$root"' EXIT
 while [ ! -s "$root/port" ]; do sleep 0.1; done
 url="http://127.0.0.1:$(head -1 "$root/port")"
 mkdir -p "$root/app"
@@ -25,7 +25,8 @@ JSON
 run() { if [ -n "${DISPLAY:-}" ]; then mono "$@"; else xvfb-run -a mono "$@"; fi; }
 case "${1:-}" in
   update) run "$bin/Example.exe" update "$url/app/update.json" ;;
-  report) run "$bin/Example.exe" report "$url/error-report/v1/upload" && ls "$root/uploads" 2>/dev/null || true ;;
+  report) run "$bin/Example.exe" report "$url/error-report/v1/upload"
+          ls "$root/uploads" 2>/dev/null || true ;;
   online) cp "$bin/Example.exe" "$bin/DynaTree_OnlineInstaller.exe"
           run "$bin/DynaTree_OnlineInstaller.exe" "$url/app/" ;;
   *) run "$bin/Example.exe" "$@" ;;

@@ -24,7 +24,7 @@ namespace Zennorio.Tests
         public void ErrorReportFormShowsTranslatedTextsDetailsAndSends()
         {
             TextBox details = null;
-            bool detailsBelowEmail = false, detailsButtonVisible = true, fatalVisible = true;
+            bool detailsBelowEmail = false, detailsButtonVisible = true, fatalVisible = true, sendInView = false;
             string title = null;
             var custom = new Label { Name = "Custom_Label", Text = "custom" };
             bool sent = ShowErrorReportForm(new ErrorReportForm { ExceptionDetails = "Stack trace here", Email = "a@b.c", IsFatalErrorLabelVisible = false }, form =>
@@ -37,7 +37,10 @@ namespace Zennorio.Tests
                 details = table.Controls.OfType<TextBox>().Single(t => t.Text == "Stack trace here");
                 detailsBelowEmail = table.GetRow(details) == table.GetRow(TestUtils.Find<TextBox>(form, "Email_TextBox")) + 1;
                 detailsButtonVisible = TestUtils.Find<Button>(form, "ShowDetails_Button").Visible;
-                TestUtils.Find<Button>(form, "Send_Button").PerformClick();
+                var send = TestUtils.Find<Button>(form, "Send_Button");
+                Rectangle shown = Rectangle.Intersect(send.Parent.ClientRectangle, send.Bounds);
+                sendInView = send.Visible && shown.Height > 0 && form.ClientRectangle.Contains(form.RectangleToClient(send.Parent.RectangleToScreen(shown)));
+                send.PerformClick();
             });
 
             Assert.True(sent);
@@ -46,6 +49,7 @@ namespace Zennorio.Tests
             Assert.True(details.ReadOnly);
             Assert.True(detailsBelowEmail);
             Assert.False(detailsButtonVisible);
+            Assert.True(sendInView);
             Assert.Equal(1, ((TableLayoutPanel)custom.Parent).GetRow(custom));
 
             Assert.False(ShowErrorReportForm(new ErrorReportForm(), form => form.Close()));

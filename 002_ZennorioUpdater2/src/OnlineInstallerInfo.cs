@@ -38,15 +38,12 @@ namespace Zennorio.Updater2
 
         private readonly Func<Dictionary<string, string>, string> getMetadataUrl;
 
-        private OnlineInstallerInfo(string product, string baseUrl, Func<Dictionary<string, string>, string> getMetadataUrl, Version installedVersion)
+        private OnlineInstallerInfo(string baseUrl, Func<Dictionary<string, string>, string> getMetadataUrl, Version installedVersion)
         {
-            Product = product;
             this.getMetadataUrl = getMetadataUrl;
             BaseUrl = UpdateServerUrlOverride ?? baseUrl;
             InstalledVersion = installedVersion;
         }
-
-        public string Product { get; }
 
         private string BaseUrl { get; }
 
@@ -63,7 +60,7 @@ namespace Zennorio.Updater2
             if (!match.Success || product.Product == null)
                 throw new UnknownFileNameFormatException($"Unknown online installer file name: \"{exeFileNameWithoutExt}\"!");
 
-            return new OnlineInstallerInfo(product.Product, product.BaseUrl, product.GetMetadataUrl, TryGetInstalledVersion(product.Product, app));
+            return new OnlineInstallerInfo(product.BaseUrl, product.GetMetadataUrl, TryGetInstalledVersion(product.Product, app));
         }
 
         /// <summary>The version from the Uninstall entry whose DisplayName, spaces left out, is the product's name.</summary>

@@ -177,6 +177,9 @@ namespace Zennorio.WinForms.Utils
                 // another row.
                 try
                 {
+                    // Keeps the buttons row's height: the auto-sized panel, left with the
+                    // right-anchored Send button alone, would otherwise shrink to nothing under Mono.
+                    buttonsPanel.MinimumSize = new Size(0, buttonsPanel.Height);
                     ShowDetails_Button.Visible = false;
                 }
                 catch (Exception ex)
