@@ -146,7 +146,7 @@ namespace Zennorio.Tests
         {
             var statuses = new List<BtManagerStatus>();
             var values = new List<byte>();
-            var infoAtStatus = new List<(BtManagerStatus, string, string)>();
+            var infoAtStatus = new List<(BtManagerStatus, (string, string))>();
             int infoChanges = 0;
             using (ReliableBleConnectionManager manager = NewManager(new BleConnectionConfig
             {
@@ -156,7 +156,7 @@ namespace Zennorio.Tests
             }, statuses, values))
             {
                 manager.LastDeviceInfoChanged += () => infoChanges++;
-                manager.StatusChanged += status => { lock (infoAtStatus) infoAtStatus.Add((status, manager.LastDeviceInfo.DeviceId, manager.LastDeviceInfo.DeviceName)); };
+                manager.StatusChanged += status => { lock (infoAtStatus) infoAtStatus.Add((status, manager.LastDeviceInfo)); };
                 manager.Start();
                 Assert.True(TestUtils.WaitUntil(() => manager.IsReachable, 20000));
                 Assert.True(infoChanges > 0);
@@ -179,8 +179,8 @@ namespace Zennorio.Tests
                 Assert.Equal(BtManagerStatus.None, manager.Status);
             }
             Assert.Equal(new[] { BtManagerStatus.Reconnecting, BtManagerStatus.Connected, BtManagerStatus.Reconnecting, BtManagerStatus.Connected }, statuses.Take(4).ToArray());
-            Assert.Equal((BtManagerStatus.Connected, "a1:b2:c3:d4:e5:f6", "Heart sensor"), infoAtStatus[1]);
-            Assert.Equal((BtManagerStatus.None, null, null), infoAtStatus.Last());
+            Assert.Equal((BtManagerStatus.Connected, ("a1:b2:c3:d4:e5:f6", "Heart sensor")), infoAtStatus[1]);
+            Assert.Equal((BtManagerStatus.None, ((string)null, (string)null)), infoAtStatus.Last());
         }
 
         [Fact]
