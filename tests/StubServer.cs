@@ -23,10 +23,6 @@ namespace Zennorio.Tests
             // only freed when collected, so later requests to the stand-in could wait past the
             // updater's two-second timeout.
             System.Net.ServicePointManager.DefaultConnectionLimit = 64;
-            // Each update.json download also parks a thread-pool thread for its two-second
-            // timeout, and Mono adds pool threads slowly: more from the start keep the downloads
-            // of a busy test run within that timeout.
-            System.Threading.ThreadPool.SetMinThreads(64, 64);
             string root = TestUtils.NewTempDir();
             string script = Path.Combine(TestUtils.RepoRoot, "stubs", "server", "stub_server.py");
             var process = Process.Start(new ProcessStartInfo("python3", $"\"{script}\" \"{root}\"")
