@@ -50,8 +50,7 @@ namespace Example
                 if (exeName.EndsWith("_OnlineInstaller", StringComparison.OrdinalIgnoreCase))
                 {
                     OnlineInstallerInfo.UpdateServerUrlOverride = args.Length > 0 ? args[0] : null;
-                    // The dialog itself shows the outcome; in this mode the call returns UserCancelled.
-                    UpdaterForm.ShowOnlineInstaller(Path.Combine(DataDir, "downloads"), new App(), DataDir, showAsMainForm: true);
+                    Console.WriteLine(UpdaterForm.ShowOnlineInstaller(Path.Combine(DataDir, "downloads"), new App(), DataDir, showAsMainForm: true));
                     return 0;
                 }
                 switch (args.Length == 0 ? null : args[0])

@@ -95,6 +95,17 @@ namespace Zennorio.Tests
             File.WriteAllBytes(target + ".part", content.Take(1000).ToArray());
             Assert.True(FileDownloader.Download(new[] { Url("data.bin") }, target, md5, maxRetries: 1));
             Assert.Equal(content, File.ReadAllBytes(target));
+            // A server that advertises ranges but sends the whole file: the file is written anew.
+            File.Delete(target);
+            File.WriteAllBytes(target + ".part", content.Take(1000).ToArray());
+            Assert.True(FileDownloader.Download(new[] { Url("data.bin?full") }, target, md5, maxRetries: 1));
+            Assert.Equal(content, File.ReadAllBytes(target));
+
+            // An installer without a trusted signature never takes its final name.
+            File.WriteAllBytes(Path.Combine(Dir, "Unsigned_Setup.exe"), content);
+            string unsigned = Path.Combine(TestUtils.NewTempDir(), "Unsigned_Setup.exe");
+            Assert.False(FileDownloader.Download(new[] { Url("Unsigned_Setup.exe") }, unsigned));
+            Assert.False(File.Exists(unsigned));
 
             File.Delete(target);
             Assert.False(FileDownloader.Download(new[] { Url("data.bin") }, target, md5: "0123"));
@@ -172,6 +183,17 @@ namespace Zennorio.Tests
             ClickWhenShown("Yes_Button");
             Assert.Equal(UpdateResult.SetupDownloadedAndStarted, UpdaterForm.ShowUpdateDownloader(release, downloads, app, changelog, new Version(1, 1), downloads, null));
             Assert.Equal(installer, File.ReadAllBytes(Path.Combine(downloads, "Product_Setup.exe")));
+
+            // An installer that ends without showing a window counts as started too.
+            Environment.SetEnvironmentVariable("STUB_INSTALLER_QUIET", "1");
+            UpdateResult quiet = UpdateResult.Error;
+            var ui = new Thread(() => quiet = UpdaterForm.ShowUpdateDownloader(release, downloads, app, changelog, new Version(1, 1), downloads, null)) { IsBackground = true };
+            ui.SetApartmentState(ApartmentState.STA);
+            ClickWhenShown("Yes_Button");
+            ui.Start();
+            Assert.True(ui.Join(30000));
+            Environment.SetEnvironmentVariable("STUB_INSTALLER_QUIET", null);
+            Assert.Equal(UpdateResult.SetupDownloadedAndStarted, quiet);
 
             var boxes = new List<string>();
             using (CancellationTokenSource closer = CloseMessageBoxes(boxes))

@@ -224,16 +224,18 @@ namespace Zennorio.Updater2
 
                 DownloadResult result;
 
-                // Append mode keeps the bytes already on disk so the ranged response continues
-                // after them. WriteThrough together with the Flush(true) after each chunk keeps
-                // the on-disk length accurate for the next resume.
+                // Writing starts after the bytes already on disk so the ranged response continues
+                // after them; a full response truncates them instead. WriteThrough together with
+                // the Flush(true) after each chunk keeps the on-disk length accurate for the next
+                // resume.
                 using (var fileStream = new FileStream(downloadingFilePath,
-                           FileMode.Append,
+                           FileMode.OpenOrCreate,
                            FileAccess.Write,
                            FileShare.Read,
                            4096,
                            FileOptions.WriteThrough))
                 {
+                    fileStream.Seek(offset, SeekOrigin.Begin);
                     result = Download(url, offset, fileStream, token, md5, progress);
                 }
 
@@ -359,6 +361,14 @@ namespace Zennorio.Updater2
                         httpWebResponse.Headers[HttpResponseHeader.ContentRange]))
                     throw new NotSupportedException("The server does not support resuming!");
 
+                // A server may advertise byte ranges yet answer with the whole file (200); the bytes
+                // on disk are then dropped and the file is written from the start.
+                if (offset != 0 && httpWebResponse.StatusCode != HttpStatusCode.PartialContent)
+                {
+                    fileStream.SetLength(0);
+                    offset = 0;
+                }
+
                 // ContentLength is the length of the remaining part only, so the offset is added.
                 // For example, 1,000 bytes on disk plus 4,000 in the response gives 5,000 in
                 // total. An unknown length (-1) makes the total one less than the offset.
@@ -419,9 +429,11 @@ namespace Zennorio.Updater2
         private static bool VerifyDigitalSignature(string filePath)
         {
             // Only .exe and .msi files carry an embedded signature. Other extensions pass. A
-            // ".part" path has extension ".part", so it always passes here, and the signature is
-            // only enforced once the file has its final name.
-            string extension = Path.GetExtension(filePath);
+            // ".part" path is judged by the extension of its final name, so a download is checked
+            // before it is moved into place.
+            string extension = Path.GetExtension(filePath.EndsWith(".part", StringComparison.OrdinalIgnoreCase)
+                ? Path.GetFileNameWithoutExtension(filePath)
+                : filePath);
             if (string.Equals(extension, ".exe", StringComparison.OrdinalIgnoreCase) ||
                 string.Equals(extension, ".msi", StringComparison.OrdinalIgnoreCase))
             {

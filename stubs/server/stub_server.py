@@ -2,7 +2,8 @@
 """Stand-in for the update server and the error-report service, on 127.0.0.1 only.
 
 GET  /<path>  serves files from ROOT, with Content-Length and byte ranges (206, Content-Range,
-              Accept-Ranges), so a cut download can resume.
+              Accept-Ranges), so a cut download can resume; with ?full it still advertises ranges but
+              answers a range request with the whole file (200), as some servers do.
 POST /<path>  takes a multipart upload (field "file"), stores each file under ROOT/uploads/ with
               its own file name and answers 200; with ?status=N it stores nothing and answers N.
 
@@ -38,7 +39,7 @@ class Handler(BaseHTTPRequestHandler):
         with open(path, "rb") as f:
             data = f.read()
         match = re.fullmatch(r"bytes=(\d+)-(\d*)", self.headers.get("Range", ""))
-        if not match:
+        if not match or "full" in urllib.parse.parse_qs(urllib.parse.urlsplit(self.path).query, keep_blank_values=True):
             return self._reply(200, data, [("Accept-Ranges", "bytes")])
         start = int(match.group(1))
         end = int(match.group(2)) if match.group(2) else len(data) - 1

@@ -111,27 +111,30 @@ namespace Zennorio.Updater2.Gui
                 dialog.onlineInstallerInfo = installerInfo;
                 dialog.showAsMainForm = showAsMainForm;
 
+                DialogResult result;
                 if (showAsMainForm)
-                    Application.Run(dialog);
-                else
                 {
-                    var result = dialog.ShowDialog();
-                    switch (result)
-                    {
-                        case DialogResult.No:
-                            return UpdateResult.UserCancelled;
-                        case DialogResult.Cancel:
-                            return UpdateResult.UserCancelled;
-                        case DialogResult.OK:
-                            return UpdateResult.SetupDownloadedAndStarted;
-                        case DialogResult.Abort:
-                            return UpdateResult.Error;
-                        default:
-                            throw new NotImplementedException($"Unexpected {nameof(DialogResult)}: {result}!");
-                    }
+                    Application.Run(dialog);
+                    // As the main form, the result is the one the form's state was given when it
+                    // closed.
+                    result = dialog.state.FormResult;
                 }
+                else
+                    result = dialog.ShowDialog();
 
-                return UpdateResult.UserCancelled;
+                switch (result)
+                {
+                    case DialogResult.No:
+                        return UpdateResult.UserCancelled;
+                    case DialogResult.Cancel:
+                        return UpdateResult.UserCancelled;
+                    case DialogResult.OK:
+                        return UpdateResult.SetupDownloadedAndStarted;
+                    case DialogResult.Abort:
+                        return UpdateResult.Error;
+                    default:
+                        throw new NotImplementedException($"Unexpected {nameof(DialogResult)}: {result}!");
+                }
             }
             catch (OnlineInstallerInfo.UnknownFileNameFormatException ex)
             {
@@ -396,7 +399,8 @@ namespace Zennorio.Updater2.Gui
                             downloadControl.Speed = string.Empty;
                         });
 
-                        var info = new ProcessStartInfo() { FileName = downloadPath, UseShellExecute = false };
+                        // The verb needs shell execute to take effect.
+                        var info = new ProcessStartInfo() { FileName = downloadPath, UseShellExecute = true };
                         if (Environment.OSVersion.Version.Major >= 6)
                             info.Verb = "runas"; //used to ask for admin rights on setup run
 
@@ -576,7 +580,8 @@ namespace Zennorio.Updater2.Gui
                 return null;
             }
 
-            while (true)
+            // An installer that exits before it shows a window ends the wait too.
+            while (!process.HasExited)
             {
                 var processWindows = GetProcessWindows(process);
                 if (processWindows != null && processWindows.Count > 0)
