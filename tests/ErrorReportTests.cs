@@ -58,6 +58,20 @@ namespace Zennorio.Tests
             Assert.True((await ErrorReportDirectory.TrySendAsync(accented, CancellationToken.None)).Item1);
             Assert.Equal("accented", File.ReadAllText(Path.Combine(Uploads, "Bericht_ass.txt")));
 
+            // While one send uploads, each further send gives up at once, the second one too.
+            var uploading = new ManualResetEventSlim();
+            var release = new ManualResetEventSlim();
+            File.WriteAllText(Path.Combine(dir, "first.txt"), "first");
+            File.WriteAllText(Path.Combine(dir, "second.txt"), "second");
+            Task<Tuple<bool, Exception>> first = ErrorReportDirectory.TrySendAsync(Path.Combine(dir, "first.txt"), CancellationToken.None,
+                new SyncProgress<UploadProgressInfo>(_ => { uploading.Set(); release.Wait(10000); }));
+            Assert.True(uploading.Wait(10000));
+            for (int i = 0; i < 2; i++)
+                Assert.Equal(Tuple.Create(false, (Exception)null), await ErrorReportDirectory.TrySendAsync(Path.Combine(dir, "second.txt"), CancellationToken.None));
+            release.Set();
+            Assert.True((await first).Item1);
+            File.Delete(Path.Combine(dir, "second.txt"));
+
             ErrorReportSender.UploadUrl = StubServer.Url + "error-report/v1/upload?status=500";
             Tuple<bool, Exception> refused = await ErrorReportDirectory.TrySaveAndSendAsync(NewReport(), dir);
 
