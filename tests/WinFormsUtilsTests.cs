@@ -74,6 +74,13 @@ namespace Zennorio.Tests
             Assert.Equal("95", newText);
             Assert.Equal(ValidationSuccess.Text, ValueSnapshot.Validate(newText, state).ValidationSuccess);
 
+            // Delete removes the character after the cursor, or only the selection.
+            var ninetyFive = ValueSnapshot.Validate("95", state);
+            ninetyFive.HandleKey(new KeyEventArgs(Keys.Delete), new KeyPressEventArgs('\x7f'), state.WithCursorAt(0), () => null, _ => { }, out _, out newText);
+            Assert.Equal("5", newText);
+            ninetyFive.HandleKey(new KeyEventArgs(Keys.Delete), new KeyPressEventArgs('\x7f'), state.With(selectionStart: 1, selectionLength: 1), () => null, _ => { }, out _, out newText);
+            Assert.Equal("9", newText);
+
             using (var control = new ZennorioNumericUpDown { Minimum = 0, Maximum = 5, Increment = 2 })
             {
                 control.Value = 4;

@@ -318,8 +318,9 @@ namespace Zennorio.WinForms.Utils
                 guiAction();
             }
             // Silently handles race condition: Between .InvokeRequired/.BeginInvoked/.Invoked and method execution, the control can be disposed (deliberately or not).
+            // An InvalidOperationException of the action itself, on a live control, is passed on.
             catch (ObjectDisposedException) { }
-            catch (InvalidOperationException) { }
+            catch (InvalidOperationException) when (control.IsDisposed || !control.IsHandleCreated) { }
         }
         #endregion
 

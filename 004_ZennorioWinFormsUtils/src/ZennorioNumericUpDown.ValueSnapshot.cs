@@ -381,12 +381,12 @@ namespace Zennorio.WinForms.Utils {
             static string GetPreviewText(string currentText, int selectionStart, int selectionLength, KeyEventArgs keyDownArgs, KeyPressEventArgs keyPressArgs, Func<string?> getClipboardText, out int previewCursorPos) {
                 var previewText = currentText;
 
-                // A selection is removed first; Back then only deletes the selection.
+                // A selection is removed first; Back and Delete then only delete the selection.
                 if(selectionLength > 0) {
                     // there is a selection that will be deleted/replaced
                     previewText = previewText.Remove(selectionStart, selectionLength);
                     previewCursorPos = selectionStart;
-                    if(keyDownArgs.KeyCode == Keys.Back) {
+                    if(keyDownArgs.KeyCode == Keys.Back || keyDownArgs.KeyCode == Keys.Delete) {
                         return previewText;
                     }
                 }
@@ -409,7 +409,16 @@ namespace Zennorio.WinForms.Utils {
                     return previewText;
                 }
 
-                // Every other key, Delete included, inserts its KeyChar at the cursor.
+                // Delete removes the character after the cursor, if there is one.
+                if(keyDownArgs.KeyCode == Keys.Delete) {
+                    if(selectionStart < previewText.Length) {
+                        previewText = previewText.Remove(selectionStart, 1);
+                    }
+                    previewCursorPos = selectionStart;
+                    return previewText;
+                }
+
+                // Every other key inserts its KeyChar at the cursor.
                 previewCursorPos = selectionStart + 1;
                 return previewText.Insert(selectionStart, keyPressArgs.KeyChar.ToString()); // replace deleted part with new character
             }
