@@ -358,9 +358,9 @@ namespace Zennorio.Log
             if (currentLogFile != null)
             {
                 // Rotation is by date only: the first entry dated after the open file's start date
-                // closes the file. RawTimestamp is UTC while the start date comes from local time,
-                // so around midnight the two dates can differ.
-                if (logEntry.RawTimestamp.Date > currentLogFileStartDate.Date)
+                // closes the file. The start date comes from local time, so the entry's UTC
+                // timestamp is compared in local time too.
+                if (logEntry.RawTimestamp.ToLocalTime().Date > currentLogFileStartDate.Date)
                 {
                     CloseCurrentLogFile();
                 }

@@ -108,7 +108,7 @@ namespace Zennorio.Log
 
             Directory.CreateDirectory(dirPath);
 
-            filePath = Path.Combine(DirPath, GetCurrentFileName(out timestamp));
+            filePath = Path.Combine(dirPath, GetCurrentFileName(out timestamp));
 
             // Checked before opening, because FileMode.OpenOrCreate does not report whether it
             // created the file. This decides whether headers are written.
