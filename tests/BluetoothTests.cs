@@ -47,6 +47,7 @@ namespace Zennorio.Tests
             var target = new byte[4];
             Assert.Equal(2, value.CopyTo(target, 1, 2, 1));
             Assert.Equal(new byte[] { 0, 105, 33, 0 }, target);
+            Assert.Equal(0, value.CopyTo(target, 0, 2, 5));
             Assert.Equal(100, BleValue.CopyFrom(Enumerable.Repeat((byte)7, 100).ToArray(), 0, 100).Length);
             Assert.Throws<ArgumentException>(() => BleValue.CopyFrom(new byte[2], 1, 2));
         }
@@ -123,6 +124,15 @@ namespace Zennorio.Tests
             }
         }
 
+        [Fact]
+        public async Task AdvertisementWatcherDisposedWhileRunningCompletesStoppedTask()
+        {
+            var watcher = new ZennorioBleDeviceWatcher();
+            Assert.True(watcher.StartIfFirstCall());
+            watcher.Dispose();
+            Assert.Same(watcher.StoppedTask, await Task.WhenAny(watcher.StoppedTask, Task.Delay(10000)));
+        }
+
         private static ReliableBleConnectionManager NewManager(BleConnectionConfig config, List<BtManagerStatus> statuses, List<byte> values, Guid? characteristic = null)
         {
             config.LogPrefix = "[manager]";
@@ -197,6 +207,27 @@ namespace Zennorio.Tests
                 manager.Start();
                 Assert.True(TestUtils.WaitUntil(() => manager.IsReachable, 20000));
                 Assert.Contains("[manager] characteristic.SetNotify failed", logs);
+            }
+        }
+
+        [Fact]
+        public void ManagerStoppedWhileConnectingConnectsAgainWhenStarted()
+        {
+            var connecting = new ManualResetEventSlim();
+            using (ReliableBleConnectionManager manager = NewManager(new BleConnectionConfig
+            {
+                DeviceConnectOption = BleConnectionConfig.ConnectOption.DeviceAddress,
+                DeviceAddress = "A1:B2:C3:D4:E5:F6",
+            }, new List<BtManagerStatus>(), new List<byte>()))
+            {
+                manager.DebugLog += (message, exception, file, member, line) => { if (message.Contains("Connecting to address:")) connecting.Set(); };
+                manager.Start();
+                Assert.True(connecting.Wait(10000));
+                manager.Stop();
+                // The attempt that was stopped ends (the stand-in connects in 0.2 s) and keeps no device.
+                Thread.Sleep(2000);
+                manager.Start();
+                Assert.True(TestUtils.WaitUntil(() => manager.IsReachable, 20000));
             }
         }
 

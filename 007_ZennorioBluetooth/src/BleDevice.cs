@@ -163,6 +163,8 @@ namespace Zennorio.Bluetooth
                 BluetoothSettings.RaiseDebugLog(this.LogPrefix + " BluetoothLEDevice.FromIdAsync");
                 await BtApiSemaphore.ExecuteAsync(async () =>
                 {
+                    // An overlapping call that stored its device first wins; this one keeps it.
+                    if (this.LEDevice != null) return;
                     // FromIdAsync is marshalled to the UI thread, while the address-based factory
                     // below calls FromBluetoothAddressAsync directly.
                     var leDevice = await BluetoothSettings.InvokeOnUIAsync(async () =>

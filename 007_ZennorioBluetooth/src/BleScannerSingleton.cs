@@ -128,6 +128,11 @@ namespace Zennorio.Bluetooth
             // change.
             SetLastHasBluetoothRadio(hasRadio, out _);
 
+            // The restart timer runs for as long as there are listeners, whether the watcher
+            // starts fine or throws below. It is what notices the radio going away and coming
+            // back, and it starts the watcher again.
+            this.restartTimer.Restart();
+
             try
             {
                 this.StartWatcher();
@@ -141,10 +146,6 @@ namespace Zennorio.Bluetooth
                 
                 BluetoothSettings.RaiseDebugLog("Failed to start watcher because Bt. radio is off.");
             }
-
-            // The restart timer runs for as long as there are listeners, even when the watcher
-            // started fine. It is what notices the radio going away and coming back.
-            this.restartTimer.Restart();
         }
 
         private void OnLastListenerRemoved()
@@ -216,49 +217,54 @@ namespace Zennorio.Bluetooth
         {
             try
             {
-                // A tick can arrive after the last listener left. The timer then stops itself and
-                // the watcher, and nothing is reported.
-                if (!this.IsScanning)
+                // The tick holds the lock, like AddListener and RemoveListener, so a listener added
+                // or removed during the tick cannot have its watcher stopped or started behind it.
+                lock (this.syncLock)
                 {
-                    // Because there are no listeners, release the watcher and emit nothing.
-                    this.OnLastListenerRemoved();
-                    return;
-                }
+                    // A tick can arrive after the last listener left. The timer then stops itself and
+                    // the watcher, and nothing is reported.
+                    if (!this.IsScanning)
+                    {
+                        // Because there are no listeners, release the watcher and emit nothing.
+                        this.OnLastListenerRemoved();
+                        return;
+                    }
 
-                bool hasRadio = BluetoothRadio.HasDefaultRadio();
-                SetLastHasBluetoothRadio(hasRadio, out var valueChanged);
+                    bool hasRadio = BluetoothRadio.HasDefaultRadio();
+                    SetLastHasBluetoothRadio(hasRadio, out var valueChanged);
 
-                if (valueChanged)
-                {
-                    this.NotifyAllListeners_BtRadioChanged_Locked(hasRadio);
-                }
+                    if (valueChanged)
+                    {
+                        this.NotifyAllListeners_BtRadioChanged_Locked(hasRadio);
+                    }
 
-                // With no radio, only the watcher is stopped, and the restart timer keeps polling.
-                // A later tick with the radio back finds no watcher and starts one.
-                if (!hasRadio)
-                {
-                    this.StopWatcher();
-                    return;
-                }
+                    // With no radio, only the watcher is stopped, and the restart timer keeps polling.
+                    // A later tick with the radio back finds no watcher and starts one.
+                    if (!hasRadio)
+                    {
+                        this.StopWatcher();
+                        return;
+                    }
 
-                var currentWatcher = BtUtils.Get(ref this._currentWatcher);
-                // A new watcher is made only when there is none or the current one has stopped. A
-                // running watcher is left alone, so scanning is not interrupted every 0.5 s.
-                if (currentWatcher != null && !currentWatcher.HasStopped)
-                {
-                    // There shouldn't be a problem, so quit.
-                    return;
-                }
+                    var currentWatcher = BtUtils.Get(ref this._currentWatcher);
+                    // A new watcher is made only when there is none or the current one has stopped. A
+                    // running watcher is left alone, so scanning is not interrupted every 0.5 s.
+                    if (currentWatcher != null && !currentWatcher.HasStopped)
+                    {
+                        // There shouldn't be a problem, so quit.
+                        return;
+                    }
 
-                try
-                {
-                    BluetoothSettings.RaiseDebugLog("Restarting watcher because Bt. radio is on and there are listeners.");
-                    this.StartWatcher();
-                }
-                catch (Exception ex)
-                {
-                    // If BT is off, watcher throws "device not found" error here.
-                    BluetoothSettings.RaiseDebugLog("Failed to start watcher!", ex);
+                    try
+                    {
+                        BluetoothSettings.RaiseDebugLog("Restarting watcher because Bt. radio is on and there are listeners.");
+                        this.StartWatcher();
+                    }
+                    catch (Exception ex)
+                    {
+                        // If BT is off, watcher throws "device not found" error here.
+                        BluetoothSettings.RaiseDebugLog("Failed to start watcher!", ex);
+                    }
                 }
             }
             catch (Exception ex)

@@ -184,6 +184,8 @@ namespace Zennorio.Bluetooth
 
             internal void OnSearchStart()
             {
+                // Removed first, so a second StartSearch does not subscribe twice.
+                Device.NameChanged -= Device_NameChanged;
                 Device.NameChanged += Device_NameChanged;
             }
 

@@ -135,7 +135,7 @@ namespace Zennorio.Bluetooth
                     "Destination array is unable to store the maximum number of bytes it may need to!");
             }
 
-            if (maxCount == 0)
+            if (maxCount == 0 || srcOffset >= Length)
             {
                 return 0;
             }

@@ -161,13 +161,16 @@ namespace Zennorio.Bluetooth
                     // The handler is attached before PairAsync starts so the request raised during
                     // pairing is answered.
                     btDeviceInfo.Pairing.Custom.PairingRequested += onPairingRequested;
-                    var pairRes = await btDeviceInfo.Pairing.Custom
-                        .PairAsync(pairingKindsSupported)
-                        .AsTask();
-
-                    // Detached after each attempt so repeated calls do not stack handlers; if
-                    // PairAsync throws, this line is skipped.
-                    btDeviceInfo.Pairing.Custom.PairingRequested -= onPairingRequested;
+                    DevicePairingResult pairRes;
+                    try {
+                        pairRes = await btDeviceInfo.Pairing.Custom
+                            .PairAsync(pairingKindsSupported)
+                            .AsTask();
+                    } finally {
+                        // Detached after each attempt, also when PairAsync throws, so repeated
+                        // calls do not stack handlers.
+                        btDeviceInfo.Pairing.Custom.PairingRequested -= onPairingRequested;
+                    }
 
                     switch (pairRes.Status) {
                         case DevicePairingResultStatus.Paired:

@@ -258,6 +258,7 @@ namespace Zennorio.Bluetooth
         private bool CanStop(out DeviceWatcherStatus status) {
             return
                 (status = watcher.Status) is
+                not DeviceWatcherStatus.Created and
                 not DeviceWatcherStatus.Stopped and
                 not DeviceWatcherStatus.Stopping;
         }

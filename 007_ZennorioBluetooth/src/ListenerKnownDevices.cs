@@ -43,7 +43,7 @@ namespace Zennorio.Bluetooth
 				{
 					// A known device counts as new again when it had been marked removed, or when
 					// it reports a different non-empty name.
-					isNewDevice = !device.IsAdded || device.SetLastNameSeen(advertisement.Name);
+					isNewDevice = !device.IsAdded | device.SetLastNameSeen(advertisement.Name);
 				}
 
 				device.SetLastSeenTime();

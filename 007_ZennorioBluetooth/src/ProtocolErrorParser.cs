@@ -47,7 +47,8 @@ namespace Zennorio.Bluetooth
                 { 0x0C, "InsufficientEncryptionKeySize" },
                 { 0x0D, "InvalidAttributeValueLength" },
                 { 0x0E, "UnlikelyError" },
-                { 0x0F, "InsufficientEncryption or UnsupportedGroupType" },
+                { 0x0F, "InsufficientEncryption" },
+                { 0x10, "UnsupportedGroupType" },
                 { 0x11, "InsufficientResources" }
             };
     }

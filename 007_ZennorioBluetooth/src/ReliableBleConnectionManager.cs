@@ -742,9 +742,10 @@ namespace Zennorio.Bluetooth
               RaiseDebugLog("characteristic.SetNotify failed", ex);
             }
 
-            // Stores the device only if the slot is empty, so a concurrent attempt cannot leak or
-            // replace a device.
-            if (SetDeviceCurrentlyConnectedTo_IfCurrentlyNull(newDevice))
+            // Stores the device only while the manager still reconnects and the slot is empty, so a
+            // Stop or Dispose during the attempt, or a concurrent attempt, cannot leak or replace
+            // a device.
+            if (!IsDisposed && Status == BtManagerStatus.Reconnecting && SetDeviceCurrentlyConnectedTo_IfCurrentlyNull(newDevice))
             {
               return newDevice;
             }
@@ -798,7 +799,8 @@ namespace Zennorio.Bluetooth
         // Only reached on errors outside the inner catches. It restarts the adapter and breaks
         // into the debugger if one is attached.
         WinrtBleHelper.WmiDisableThenEnable();
-        Debugger.Break();
+        if (Debugger.IsAttached)
+          Debugger.Break();
       }
     }
 

@@ -125,6 +125,9 @@ namespace Zennorio.Bluetooth
 
             lock (this.syncLock)
             {
+                // Checked again under the lock, since Stop may have cleared the predicate since.
+                if (!BtUtils.Get(ref this.isSearchInProgress)) return;
+
                 if (!this.devicesSeen.Contains(device))
                 {
                     this.devicesSeen.Add(device);
@@ -146,6 +149,8 @@ namespace Zennorio.Bluetooth
 
             lock (this.syncLock)
             {
+                if (!BtUtils.Get(ref this.isSearchInProgress)) return;
+
                 // Removed devices are still tracked so they get disposed when the search ends.
                 if (!this.devicesSeen.Contains(device))
                 {

@@ -138,7 +138,9 @@ namespace Zennorio.Bluetooth
                     "Radio.SetStateAsync"
                 );
                 // This call does not go through BtApiSemaphore, unlike the getters.
-                await this.radio.SetStateAsync(state);
+                var access = await this.radio.SetStateAsync(state);
+                if (access != RadioAccessStatus.Allowed)
+                    throw new BluetoothException($"Radio state change refused! (Status: {access})");
             }
             catch (Exception ex)
             {

@@ -181,7 +181,12 @@ namespace Zennorio.Bluetooth
         {
             try
             {
-                if (this.IsDisposed) return;
+                // After Dispose only StoppedTask is completed, so its awaiters do not hang.
+                if (this.IsDisposed)
+                {
+                    this.tscStopped.TrySetResult(args.Error);
+                    return;
+                }
 
                 BluetoothSettings.RaiseDebugLog(
                     string.Format(
