@@ -219,8 +219,7 @@ namespace Zennorio.Translation3
         /// <exception cref="System.InvalidOperationException">Missing languages!.</exception>
         public CultureInfo GetDefaultLanguageForCurrentSystem()
         {
-            // SupportedLanguages is never null, so only an empty list triggers this.
-            if ((this.SupportedLanguages?.Length ?? 0) == 0)
+            if (this.Count == 0)
             {
                 throw new InvalidOperationException("No languages available!");
             }

@@ -185,8 +185,7 @@ namespace Zennorio.Translation3
             var dictKey = key ?? control.Name ?? throw new ArgumentException("Unable to determine translation key!");
             // A missing translation shows "category.key" with the suffix appended, e.g.
             // "File.Open" + "..." gives "File.Open...".
-            var text = this[category, dictKey] + suffix;
-            control.Text = text;
+            control.Text = this[category, dictKey] + suffix;
         }
 
         /// <summary>
@@ -206,8 +205,7 @@ namespace Zennorio.Translation3
             }
 
             var dictKey = key ?? control.Name ?? throw new ArgumentException("Unable to determine translation key!");
-            var text = this[category, dictKey] + suffix;
-            control.Text = text;
+            control.Text = this[category, dictKey] + suffix;
         }
 
         /// <summary>
