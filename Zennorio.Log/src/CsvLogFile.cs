@@ -1,6 +1,4 @@
 using System;
-using CsvHelper;
-using CsvHelper.Configuration;
 
 namespace Zennorio.Log
 {

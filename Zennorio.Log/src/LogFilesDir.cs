@@ -3,7 +3,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
-using static System.Console;
 
 namespace Zennorio.Log
 {
@@ -78,14 +77,14 @@ namespace Zennorio.Log
 
         internal static string[] ListFilePaths()
         {
-            string createdDirPath = DirPath;
+            string dirPath = DirPath;
 
-            if (!Directory.Exists(createdDirPath))
+            if (!Directory.Exists(dirPath))
             {
                 return Array.Empty<string>();
             }
 
-            return Directory.GetFiles(createdDirPath, $"*{FileExt}", SearchOption.TopDirectoryOnly);
+            return Directory.GetFiles(dirPath, $"*{FileExt}", SearchOption.TopDirectoryOnly);
         }
 
         /// <summary>

@@ -15,8 +15,6 @@ namespace Zennorio.Log
         {
             CsvConfiguration rfcConfiguration = RfcCsvFileWriter.CreateRfcConfiguration();
 
-            rfcConfiguration.LeaveOpen = false;
-
             stringWriter = new StringWriter();
             csvWriter = new CsvWriter(stringWriter, rfcConfiguration);
         }
