@@ -54,7 +54,7 @@ namespace Zennorio.Bluetooth.Reflection
         string GetDebugProperties();
         bool CanRead { get; }
         bool CanWriteWithResponse { get; }
-        bool CahWriteWithoutResponse { get; }
+        bool CanWriteWithoutResponse { get; }
         bool CanNotify { get; }
         event Action<IBleCharacteristic, DateTimeOffset, IBleValue> Notify;
         bool IsSubscribedToNotify { get; }

@@ -1,4 +1,3 @@
-using Zennorio.Bluetooth.Reflection;
 using System;
 using System.Threading.Tasks;
 
@@ -11,7 +10,6 @@ namespace Zennorio.Bluetooth.Reflection
     public interface IBtClassicDevice : IBluetoothDevice, IDisposable
     {
         string AltName { get; }
-        bool IsPaired { get; }
         Task InitializeAsync();
         Task PairAsync_Auto();
         Task PairAsync_WithPin(string pin);

@@ -1,4 +1,3 @@
-using Zennorio.Bluetooth.Reflection;
 using System;
 
 namespace Zennorio.Bluetooth.Reflection

@@ -26,7 +26,7 @@ namespace Zennorio.Bluetooth
         public string GetDebugProperties() => characteristic.CharacteristicProperties.ToString();
         public bool CanRead => characteristic.CharacteristicProperties.HasFlag(GattCharacteristicProperties.Read);
         public bool CanWriteWithResponse => characteristic.CharacteristicProperties.HasFlag(GattCharacteristicProperties.Write);
-        public bool CahWriteWithoutResponse => characteristic.CharacteristicProperties.HasFlag(GattCharacteristicProperties.WriteWithoutResponse);
+        public bool CanWriteWithoutResponse => characteristic.CharacteristicProperties.HasFlag(GattCharacteristicProperties.WriteWithoutResponse);
         public bool CanNotify => characteristic.CharacteristicProperties.HasFlag(GattCharacteristicProperties.Notify);
         public event Action<IBleCharacteristic, DateTimeOffset, IBleValue> Notify;
         public bool IsSubscribedToNotify => BtUtils.Get(ref _isSubscribedToNotify);
@@ -141,7 +141,7 @@ namespace Zennorio.Bluetooth
         }
         /// <summary>
         /// withResponse selects WriteWithResponse or WriteWithoutResponse; CanWriteWithResponse and
-        /// CahWriteWithoutResponse are not checked here.
+        /// CanWriteWithoutResponse are not checked here.
         /// </summary>
         public async Task WriteAsync(IBleValue value, bool withResponse)
         {
