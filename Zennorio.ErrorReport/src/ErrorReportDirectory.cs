@@ -35,7 +35,7 @@ namespace Zennorio.ErrorReport
             }
             catch (Exception ex)
             {
-                ZennorioUtils.RaiseSilentErrorLog(string.Concat("Failed to delete file: ", filePath), ex);
+                ZennorioUtils.RaiseSilentErrorLog("Failed to delete file: " + filePath, ex);
                 return false;
             }
         }
@@ -47,13 +47,13 @@ namespace Zennorio.ErrorReport
                 if (!File.Exists(filePath))
                     return;
                 FileAttributes attributes = File.GetAttributes(filePath);
-                bool removedReadOnly = (attributes & FileAttributes.ReadOnly) == FileAttributes.ReadOnly;
-                if (removedReadOnly)
+                bool isReadOnly = (attributes & FileAttributes.ReadOnly) == FileAttributes.ReadOnly;
+                if (isReadOnly)
                     File.SetAttributes(filePath, attributes & ~FileAttributes.ReadOnly);
             }
             catch (Exception ex)
             {
-                ZennorioUtils.RaiseSilentErrorLog(string.Concat("Failed to remove read-only attribute from file: ", filePath), ex);
+                ZennorioUtils.RaiseSilentErrorLog("Failed to remove read-only attribute from file: " + filePath, ex);
             }
         }
 
@@ -122,9 +122,9 @@ namespace Zennorio.ErrorReport
             // Runs on the thread pool so the caller's thread does no file work or upload.
             return Task.Run(async () =>
                 {
-                    bool num = TrySave(errorReportBuilder, directoryPath, out string filePath, out Exception exception);
+                    bool saved = TrySave(errorReportBuilder, directoryPath, out string filePath, out Exception exception);
                     // The send starts only after the save succeeded.
-                    return !num
+                    return !saved
                         ? Tuple.Create(false, exception)
                         : await TrySendAsync(filePath, cancellationToken, progress);
                 }
@@ -218,21 +218,17 @@ namespace Zennorio.ErrorReport
                             for (int index = 0; index < sendCount; ++index)
                             {
                                 string filePath = filePaths[index];
-                                Tuple<bool, Exception> tuple = await TrySendAsync(filePath, CancellationToken.None, null, allowConcurrentSending: true);
-                                bool item1 = tuple.Item1;
+                                Tuple<bool, Exception> result = await TrySendAsync(filePath, CancellationToken.None, null, allowConcurrentSending: true);
 
                                 // Stops at the first failure, so an unreachable service costs one
                                 // attempt rather than three.
-                                if (!item1)
+                                if (!result.Item1)
                                     break;
                             }
-
-                            return;
                         }
                         catch (Exception ex)
                         {
                             ZennorioUtils.RaiseSilentErrorLog("Failed to send unsent error reports!", ex);
-                            return;
                         }
                         finally
                         {

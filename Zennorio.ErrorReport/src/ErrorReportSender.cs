@@ -45,7 +45,7 @@ namespace Zennorio.ErrorReport
 
             form.Add(content, "file", fileName);
             
-            using HttpResponseMessage response = await client.PostAsync(UploadUrl, (HttpContent)form, cancellationToken);
+            using HttpResponseMessage response = await client.PostAsync(UploadUrl, form, cancellationToken);
 
             // Only 200 counts as accepted; any other status, 2xx ones included, throws, so the
             // caller keeps the file for a retry.
@@ -53,7 +53,7 @@ namespace Zennorio.ErrorReport
             {
                 string contentResult = await response.Content.ReadAsStringAsync();
                 
-                throw new WebException(string.Format("Error report service did not respond with OK: \"{0}\" ({1}.{2})", contentResult, "HttpStatusCode", response.StatusCode));
+                throw new WebException($"Error report service did not respond with OK: \"{contentResult}\" ({nameof(HttpStatusCode)}.{response.StatusCode})");
             }
         }
 
@@ -68,21 +68,21 @@ namespace Zennorio.ErrorReport
             private readonly Action<long, long> progress;
 
             public ProgressableStreamContent(HttpContent content, Action<long, long> progress)
-                : this(content, 20480, progress)
+                : this(content, DefaultBufferSize, progress)
             {
             }
 
             public ProgressableStreamContent(
-              HttpContent _content,
+              HttpContent content,
               int bufferSize,
-              Action<long, long> _progress)
+              Action<long, long> progress)
             {
                 if (bufferSize <= 0)
                     throw new ArgumentOutOfRangeException(nameof(bufferSize));
 
-                this.content = _content ?? throw new ArgumentNullException(nameof(_content));
+                this.content = content ?? throw new ArgumentNullException(nameof(content));
                 this.bufferSize = bufferSize;
-                this.progress = _progress ?? throw new ArgumentNullException(nameof(_progress));
+                this.progress = progress ?? throw new ArgumentNullException(nameof(progress));
 
                 // Copies headers such as Content-Length, which TryComputeLength reads.
                 foreach (var keyValuePair in this.content.Headers)
@@ -96,8 +96,7 @@ namespace Zennorio.ErrorReport
                 return Task.Run(async () =>
                     {
                         byte[] buffer = new byte[this.bufferSize];
-                        long size;
-                        this.TryComputeLength(out size);
+                        this.TryComputeLength(out long size);
                         long bytesUploaded = 0;
 
                         using Stream contentStream = await this.content.ReadAsStreamAsync();
@@ -110,7 +109,7 @@ namespace Zennorio.ErrorReport
                                 bytesUploaded += bytesRead;
                                 // Reported before the chunk is written, so the count runs one
                                 // chunk ahead of the bytes actually on the stream.
-                                this.progress.Invoke(bytesUploaded, size);
+                                this.progress(bytesUploaded, size);
                                 stream.Write(buffer, 0, bytesRead);
                                 stream.Flush();
                             }

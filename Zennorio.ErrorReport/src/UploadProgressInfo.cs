@@ -25,9 +25,9 @@ namespace Zennorio.ErrorReport
         }
         private static int ToInt32(long value)
         {
-            if (value > (long)int.MaxValue)
+            if (value > int.MaxValue)
                 return int.MaxValue;
-            return value < (long)int.MinValue
+            return value < int.MinValue
                 ? int.MinValue
                 : (int)value;
         }
@@ -38,7 +38,7 @@ namespace Zennorio.ErrorReport
         private double PercentageRaw
         {
             // A length of 0 yields NaN or infinity here; the public properties clamp that.
-            get => (double)this.BytesSent * 100.0 / (double)this.ContentLength;
+            get => this.BytesSent * 100.0 / this.ContentLength;
         }
 
         public double PercentageDouble
