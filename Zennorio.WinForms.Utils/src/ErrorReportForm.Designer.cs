@@ -9,7 +9,7 @@ namespace Zennorio.WinForms.Utils
         private Label Explanation_Label;
         private Label FatalError_Label;
         private TableLayoutPanel Main_TableLayoutPanel;
-        private Label label2;
+        private Label Email_Label;
         private TextBox Email_TextBox;
         private Label PleaseEnterEmail_Label;
         private Panel buttonsPanel;
@@ -32,7 +32,7 @@ namespace Zennorio.WinForms.Utils
             Explanation_Label = new System.Windows.Forms.Label();
             FatalError_Label = new System.Windows.Forms.Label();
             Main_TableLayoutPanel = new System.Windows.Forms.TableLayoutPanel();
-            label2 = new System.Windows.Forms.Label();
+            Email_Label = new System.Windows.Forms.Label();
             Email_TextBox = new System.Windows.Forms.TextBox();
             PleaseEnterEmail_Label = new System.Windows.Forms.Label();
             buttonsPanel = new System.Windows.Forms.Panel();
@@ -79,7 +79,7 @@ namespace Zennorio.WinForms.Utils
             Main_TableLayoutPanel.ColumnStyles.Add(new System.Windows.Forms.ColumnStyle(System.Windows.Forms.SizeType.Percent, 100F));
             Main_TableLayoutPanel.Controls.Add(Explanation_Label, 0, 0);
             Main_TableLayoutPanel.Controls.Add(FatalError_Label, 0, 2);
-            Main_TableLayoutPanel.Controls.Add(label2, 0, 4);
+            Main_TableLayoutPanel.Controls.Add(Email_Label, 0, 4);
             Main_TableLayoutPanel.Controls.Add(Email_TextBox, 1, 4);
             Main_TableLayoutPanel.Controls.Add(PleaseEnterEmail_Label, 0, 3);
             Main_TableLayoutPanel.Controls.Add(buttonsPanel, 0, 5);
@@ -95,15 +95,15 @@ namespace Zennorio.WinForms.Utils
             Main_TableLayoutPanel.Size = new System.Drawing.Size(564, 138);
             Main_TableLayoutPanel.TabIndex = 1;
             // 
-            // label2
+            // Email_Label
             // 
-            label2.Anchor = System.Windows.Forms.AnchorStyles.Left;
-            label2.AutoSize = true;
-            label2.Location = new System.Drawing.Point(3, 77);
-            label2.Name = "label2";
-            label2.Size = new System.Drawing.Size(35, 13);
-            label2.TabIndex = 3;
-            label2.Text = "Email:";
+            Email_Label.Anchor = System.Windows.Forms.AnchorStyles.Left;
+            Email_Label.AutoSize = true;
+            Email_Label.Location = new System.Drawing.Point(3, 77);
+            Email_Label.Name = "Email_Label";
+            Email_Label.Size = new System.Drawing.Size(35, 13);
+            Email_Label.TabIndex = 3;
+            Email_Label.Text = "Email:";
             // 
             // Email_TextBox
             // 

@@ -2,7 +2,6 @@ namespace Zennorio.WinForms.Utils
 {
     using System;
     using System.Drawing;
-    using System.Drawing.Text;
     using System.Linq;
     using System.Windows.Forms;
 

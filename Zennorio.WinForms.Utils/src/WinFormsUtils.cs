@@ -165,7 +165,7 @@ namespace Zennorio.WinForms.Utils
                 {
                     System.Diagnostics.Debugger.Break();
                 }
-                ZennorioUtils.RaiseSilentErrorLog("Failed to raise UnhandledException event!", exInner, null);
+                ZennorioUtils.RaiseSilentErrorLog("Failed to raise UnhandledException event!", exInner);
             }
         }
         #endregion
@@ -183,15 +183,14 @@ namespace Zennorio.WinForms.Utils
             {
                 // Owned forms, forms with no handle yet and disposed forms are skipped; null is
                 // returned when none is left.
-                var mainForm = Application.OpenForms
+                return Application.OpenForms
                     .OfType<Form>()
                     .Where(f => f.Owner == null && f.IsHandleCreated && !f.IsDisposed)
                     .FirstOrDefault();
-                return mainForm;
             }
             catch (Exception ex)
             {
-                ZennorioUtils.RaiseSilentErrorLog("Failed to find main form!", ex, null);
+                ZennorioUtils.RaiseSilentErrorLog("Failed to find main form!", ex);
                 return null;
             }
         }
@@ -211,7 +210,7 @@ namespace Zennorio.WinForms.Utils
             }
             catch (Exception ex)
             {
-                ZennorioUtils.RaiseSilentErrorLog("Failed to kill application!", ex, null);
+                ZennorioUtils.RaiseSilentErrorLog("Failed to kill application!", ex);
             }
         }
         #endregion
@@ -347,7 +346,7 @@ namespace Zennorio.WinForms.Utils
             }
             catch (Exception e)
             {
-                ZennorioUtils.RaiseSilentErrorLog("Failed to set pixel scaling!", e, null);
+                ZennorioUtils.RaiseSilentErrorLog("Failed to set pixel scaling!", e);
             }
         }
         #endregion
@@ -423,23 +422,23 @@ namespace Zennorio.WinForms.Utils
                     return rawArray;
                 }
 
-                var arrayAsReal = rawArray.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+                var items = rawArray.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
                 // Matching is ordinal and case-sensitive, and every copy of the flag is removed;
                 // the spaces are normalized to single ones, so a value changed only in spacing is
                 // also rewritten.
-                return string.Join(" ", arrayAsReal.Where(item => !string.Equals(item, remove, StringComparison.Ordinal)));
+                return string.Join(" ", items.Where(item => !string.Equals(item, remove, StringComparison.Ordinal)));
             }
 
             // Only the current user's compatibility layers are read; a missing key returns false
             // and does not create it.
-            var systemLayersKeyWrite = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\AppCompatFlags\Layers", RegistryKeyPermissionCheck.ReadWriteSubTree);
-            if (systemLayersKeyWrite == null)
+            var layersKey = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\AppCompatFlags\Layers", RegistryKeyPermissionCheck.ReadWriteSubTree);
+            if (layersKey == null)
             {
                 return false;
             }
-            using (systemLayersKeyWrite)
+            using (layersKey)
             {
-                var existingValue = systemLayersKeyWrite.GetValue(exePath);
+                var existingValue = layersKey.GetValue(exePath);
                 if (existingValue == null)
                 {
                     return false;
@@ -448,7 +447,7 @@ namespace Zennorio.WinForms.Utils
                 {
                     // A value of another registry type is not guessed at; it is reported to the
                     // caller as an exception.
-                    throw new FormatException("Unexpected value type! (" + existingValue?.GetType()?.FullName + ")");
+                    throw new FormatException("Unexpected value type! (" + existingValue.GetType().FullName + ")");
                 }
                 var newValue = RemoveFromStringArray(existingValueStr, flag);
                 // Writing happens only when the value changed, so the return value reports whether
@@ -457,7 +456,7 @@ namespace Zennorio.WinForms.Utils
                 {
                     return false;
                 }
-                systemLayersKeyWrite.SetValue(exePath, newValue, RegistryValueKind.String);
+                layersKey.SetValue(exePath, newValue, RegistryValueKind.String);
                 return true;
             }
         }

@@ -7,7 +7,7 @@ using Newtonsoft.Json.Linq;
 namespace Zennorio.WinForms.Utils
 {
     /// <summary>
-    /// Represents a window location/size and wether it was maximized on a specific screen.
+    /// Represents a window location/size and whether it was maximized on a specific screen.
     /// </summary>
     public class WindowRect : IEquatable<WindowRect>
     {
@@ -22,7 +22,7 @@ namespace Zennorio.WinForms.Utils
         }
 
         /// <summary>
-        /// Wether the window should be maximized (after applying, and not the location and size, which represent the window's non-maximized state).
+        /// Whether the window should be maximized (after applying, and not the location and size, which represent the window's non-maximized state).
         /// </summary>
         public bool IsMaximized { get; }
 
@@ -48,7 +48,7 @@ namespace Zennorio.WinForms.Utils
         private bool IsValidSize => Size.Width > 0 && Size.Height > 0;
 
         /// <summary>
-        /// Wether the window bounds match a screen bounds.
+        /// Whether the window bounds match a screen bounds.
         /// </summary>
         public bool IsVisibleOnScreen => IsValidSize && GetScreenContaining(Bounds) != null;
 
@@ -86,8 +86,8 @@ namespace Zennorio.WinForms.Utils
         /// </summary>
         public override bool Equals(object obj)
         {
-            var objAsWinPos = obj as WindowRect;
-            return (object)objAsWinPos != null && Equals(objAsWinPos);
+            var other = obj as WindowRect;
+            return (object)other != null && Equals(other);
         }
 
         /// <summary>
@@ -311,7 +311,7 @@ namespace Zennorio.WinForms.Utils
             new JProperty("height", Size.Height));
 
         /// <summary>
-        /// Deserializes the the specified JSON object as a WindowRect.
+        /// Deserializes the specified JSON object as a WindowRect.
         /// </summary>
         public static WindowRect Parse(JObject obj)
         {
@@ -322,10 +322,9 @@ namespace Zennorio.WinForms.Utils
 
             // Missing or mistyped keys make these explicit casts throw, so callers must handle bad
             // stored JSON.
-            var position = new WindowRect((bool)obj["isMaximized"],
+            return new WindowRect((bool)obj["isMaximized"],
                 new Point((int)obj["x"], (int)obj["y"]),
                 new Size((int)obj["width"], (int)obj["height"]));
-            return position;
         }
     }
 }

@@ -37,7 +37,7 @@ namespace Zennorio.WinForms.Utils {
             /// <param name="text">The currently displayed text in the text box</param>
             public ValueSnapshot(string text, decimal? parsedNum, ValidationSuccess validationSuccess) {
                 // Only the three defined flags are allowed; any other bit is rejected.
-                if((validationSuccess & (ValidationSuccess)~7) != 0) { // check for undefined bits
+                if((validationSuccess & ~ValidationSuccess.All) != 0) { // check for undefined bits
                     throw new ArgumentException($"Invalid {nameof(ValidationSuccess)}: {validationSuccess}!");
                 }
 
@@ -62,10 +62,9 @@ namespace Zennorio.WinForms.Utils {
             public bool Equals(ValueSnapshot other) {
                 // Text is compared ordinally, so "1.0" and "1.00" are different snapshots even
                 // with equal numbers.
-                var equal = string.Equals(Text, other.Text, StringComparison.Ordinal)
+                return string.Equals(Text, other.Text, StringComparison.Ordinal)
                             && ParsedNumber == other.ParsedNumber
                             && ValidationSuccess == other.ValidationSuccess;
-                return equal;
             }
 
             public override bool Equals(object? obj) =>
@@ -125,12 +124,10 @@ namespace Zennorio.WinForms.Utils {
 
             /// <exception cref="ArgumentOutOfRangeException">guiState.MaxDecimalPlaces out of bounds</exception>
             public static ValueSnapshot Validate(decimal value, GuiState guiState, bool defaultFormat, bool boundsValidation = true, bool valueValidation = true) {
-                var clampedParsedNum = ClampToRoundedMinMax(RoundToMaxDecimalPlaces(value, guiState), guiState);
                 // The text is built from the unclamped value, so a value out of range is shown as
                 // it is and then flagged by bounds validation.
                 var text = ToString(value, guiState, defaultFormat);
-                var newSnapshot = Validate(text, guiState, boundsValidation, valueValidation);
-                return newSnapshot;
+                return Validate(text, guiState, boundsValidation, valueValidation);
             }
 
             static bool PassesTextValidation(string? text, GuiState guiState, out decimal? parsedValue) {
@@ -217,8 +214,7 @@ namespace Zennorio.WinForms.Utils {
 
                 // Formatting uses the invariant culture and then swaps the point for the local
                 // separator, so the stored number never depends on the culture.
-                var localDecimalStyleText = value.ToString(quantifierString, CultureInfo.InvariantCulture).Replace(".", nonInvariantDecimalSeparator);
-                return localDecimalStyleText;
+                return value.ToString(quantifierString, CultureInfo.InvariantCulture).Replace(".", nonInvariantDecimalSeparator);
             }
 
             internal static string CurrentDecimalSeparator => WinFormsUtils.NumberCulture.NumberFormat.NumberDecimalSeparator;
@@ -466,13 +462,13 @@ namespace Zennorio.WinForms.Utils {
 
                 var previewState = initialGuiState.WithCursorAt(previewCursorPos);
 
-                var paradicalText = previewPrefix;
+                var replayedText = previewPrefix;
                 foreach(var ch in previewSuffix) {
                     var nextKeyPress = SimulateClipboardKeyPress(ch);
-                    var paradicalSnapshot = new ValueSnapshot(paradicalText, null, ValidationSuccess.None);
+                    var replayedSnapshot = new ValueSnapshot(replayedText, null, ValidationSuccess.None);
                     // Each simulated key gets clipboard callbacks that throw, since a replayed
                     // character never copies or pastes.
-                    var result = paradicalSnapshot.HandleKey(nextKeyPress.arg1, nextKeyPress.arg2, previewState, () => throw new InvalidOperationException("Clipboard not accessible during simulated (CTRL+V) key presses!"), _ => throw new InvalidOperationException("Clipboard not accessible during simulated (CTRL+V) key presses!"), out var nextGuiState, out var nextText);
+                    var result = replayedSnapshot.HandleKey(nextKeyPress.keyDown, nextKeyPress.keyPress, previewState, () => throw new InvalidOperationException("Clipboard not accessible during simulated (CTRL+V) key presses!"), _ => throw new InvalidOperationException("Clipboard not accessible during simulated (CTRL+V) key presses!"), out var nextGuiState, out var nextText);
                     if(result == PasteCharacterResult.Error) {
                         return false;
                     }
@@ -481,22 +477,22 @@ namespace Zennorio.WinForms.Utils {
                     if(result == PasteCharacterResult.TooManyDecimals) {
                         break;
                     }
-                    paradicalText = nextText!;
+                    replayedText = nextText!;
                     previewState = nextGuiState;
                 }
 
-                if(!PassesTextValidation(paradicalText, previewState, out _)) {
+                if(!PassesTextValidation(replayedText, previewState, out _)) {
                     return false;
                 }
 
                 // After a cut-short replay the cursor sits at the end of what was applied, not
                 // past the whole clipboard text.
                 newGuiState = previewState.WithCursorAt(Math.Min(previewCursorNewPosAfterPaste, previewState.SelectionStart)); // remember - may have been changed due to maxDecimalPlaces handling
-                newText = paradicalText; // may again have different decimals now than clipboardText
+                newText = replayedText; // may again have different decimals now than clipboardText
                 return true;
             }
 
-            static (KeyEventArgs arg1, KeyPressEventArgs arg2) SimulateClipboardKeyPress(char ch) {
+            static (KeyEventArgs keyDown, KeyPressEventArgs keyPress) SimulateClipboardKeyPress(char ch) {
                 // Only the characters let through by the clipboard filter map to keys; "+" is
                 // removed before this point.
                 var keys = ch switch {
@@ -593,8 +589,7 @@ namespace Zennorio.WinForms.Utils {
                 }
 
                 var decimalInfo = new DecimalInfo(value);
-                var decimalDigitLimitedValue = decimalInfo.WithDecimalDigitCount((byte)numDecimalDigits, addMissingDecimalDigits);
-                return decimalDigitLimitedValue;
+                return decimalInfo.WithDecimalDigitCount((byte)numDecimalDigits, addMissingDecimalDigits);
             }
 
             #endregion
@@ -728,8 +723,7 @@ namespace Zennorio.WinForms.Utils {
                 var from = (int)ClampValue(SelectionStart, decimal.Zero, text.Length);
                 var till = (int)ClampValue(from + SelectionLength, from, text.Length);
                 var selectionLength = till - from;
-                var selectedText = text.Substring(from, selectionLength);
-                return selectedText;
+                return text.Substring(from, selectionLength);
             }
 
             #endregion

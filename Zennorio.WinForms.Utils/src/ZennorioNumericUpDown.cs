@@ -408,8 +408,7 @@ namespace Zennorio.WinForms.Utils {
                     return;
                 }
 
-                // Twenty-eight is the most decimal places a decimal can hold.
-                if(value > 28) { // otherwise decimal.Parse exception when parsing a default value with more digits!
+                if(value > DecimalInfo.MaxExponent) { // otherwise decimal.Parse exception when parsing a default value with more digits!
                     throw new ArgumentOutOfRangeException($"Invalid value: {value}!");
                 }
 
@@ -695,8 +694,7 @@ namespace Zennorio.WinForms.Utils {
 
             var nullableDefaultFormat = ValueSnapshot.ToDefaultFormat(rawSnapshot.ParsedNumber, DefaultDecimalPlaces);
             var defaultFormatText = nullableDefaultFormat == null ? string.Empty : ValueSnapshot.ToString(nullableDefaultFormat.Value, CurrentGuiState, true);
-            var defaultFormatSnapshot = new ValueSnapshot(defaultFormatText, nullableDefaultFormat, rawSnapshot.ValidationSuccess);
-            return defaultFormatSnapshot;
+            return new ValueSnapshot(defaultFormatText, nullableDefaultFormat, rawSnapshot.ValidationSuccess);
         }
 
         #endregion
@@ -923,8 +921,7 @@ namespace Zennorio.WinForms.Utils {
                 var textBoxVerticalOffset = (availableVerticalSpace - textBoxHeight) / 2d;
                 var paddingVerticalMargin = new Padding(0, (int)Math.Round(textBoxVerticalOffset), 0, 0);
 
-                var panelPadding = minPadding + paddingVerticalMargin;
-                return panelPadding;
+                return minPadding + paddingVerticalMargin;
             }
 
             public bool IsReadOnly {
@@ -1054,18 +1051,6 @@ namespace Zennorio.WinForms.Utils {
                 #endregion
             }
 
-            #region ToPoint/ToPointF
-
-            static Point ToPoint(double x, double y) {
-                return new Point((int)Math.Round(x), (int)Math.Round(y));
-            }
-
-            static PointF ToPointF(double x, double y) {
-                return new PointF((float)x, (float)y);
-            }
-
-            #endregion
-
             protected override void OnMouseDown(MouseEventArgs mevent) {
                 try {
                     base.OnMouseDown(mevent);
@@ -1110,7 +1095,7 @@ namespace Zennorio.WinForms.Utils {
                     OnClick(e);
 
                     var elapsedSinceStart = DateTime.UtcNow - timerStartTime;
-                    var interval = TimerIntervalsMs.Last(); // default: fastest interval
+                    var interval = TimerIntervalsMs.Last(); // default: slowest interval
 
                     // The thresholds are in descending order, so the first match is the longest
                     // hold reached.
