@@ -143,7 +143,6 @@ namespace Zennorio.Updater2
         /// A missing file counts as invalid. An empty md5 skips the hash check, but the signature
         /// check still runs.
         /// </summary>
-        [NotNull]
         private static bool IsDownloadedFileValid(
             string filePath,
             string md5)
@@ -165,7 +164,6 @@ namespace Zennorio.Updater2
         /// Otherwise the ".part" file is resumed from its current length, checked, and then moved
         /// over filePath.
         /// </summary>
-        [NotNull]
         private static DownloadResult DownloadWithoutRetry(
             [NotNull] string url,
             [NotNull] string filePath, // includes filename and directory
@@ -208,7 +206,7 @@ namespace Zennorio.Updater2
                     // Clears leftovers from earlier runs in the same directory: any other ".part"
                     // file, and any file ending in ".exe" (matched case-sensitively) whose name
                     // contains "setup". This includes other installers sitting in that directory.
-                    foreach (string tempFilePath in Directory.GetFiles(Path.GetDirectoryName(filePath), "*",
+                    foreach (string tempFilePath in Directory.GetFiles(downloadDir, "*",
                         SearchOption.TopDirectoryOnly))
                     {
                         if (!string.Equals(tempFilePath, downloadingFilePath, StringComparison.OrdinalIgnoreCase))
@@ -311,8 +309,7 @@ namespace Zennorio.Updater2
         [Pure]
         private static long GetFileLength(string filePath)
         {
-            var fi = new FileInfo(filePath);
-            return fi.Length;
+            return new FileInfo(filePath).Length;
         }
 
         /// <summary>

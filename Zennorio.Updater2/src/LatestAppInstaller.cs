@@ -8,7 +8,6 @@ using System.Linq;
 using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
-using CsvHelper;
 using Zennorio.Utils;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -265,8 +264,8 @@ namespace Zennorio.Updater2
 
             if (obj.ContainsKey("offerDowngradeFor"))
             {
-                var reader = (JArray)obj["offerDowngradeFor"];
-                offerDowngradeFor = reader
+                var versions = (JArray)obj["offerDowngradeFor"];
+                offerDowngradeFor = versions
                     .Select(arrayItem => (string)arrayItem)
                     .Select(str => Version.Parse(str))
                     .ToArray();
@@ -469,13 +468,12 @@ namespace Zennorio.Updater2
                 DateParseHandling = DateParseHandling.None,
             })
             {
-                var obj = JObject.Load(
+                return JObject.Load(
                     jsonTextReader,
                     new JsonLoadSettings
                     {
                         LineInfoHandling = LineInfoHandling.Ignore,
                     });
-                return obj;
             }
         }
 
@@ -510,13 +508,13 @@ namespace Zennorio.Updater2
             request.ReadWriteTimeout = request.Timeout;
 
             // Work around for request.Timeout not also applying to request.GetResponse() on application shut down?
-            Task timeoutTask = Task.Factory
+            Task.Factory
                 .StartNew(() => { Thread.Sleep(DefaultTimeout); })
                 .ContinueWith(_ =>
                 {
                     try
                     {
-                        request?.Abort();
+                        request.Abort();
                     }
                     catch
                     {

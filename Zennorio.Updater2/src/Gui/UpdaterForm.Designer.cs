@@ -42,7 +42,7 @@ namespace Zennorio.Updater2.Gui
             this.Text = "Form1";
             this.TopMost = true;
             this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.UpdaterForm_FormClosing);
-            this.Load += new System.EventHandler(this.Form1_Load);
+            this.Load += new System.EventHandler(this.UpdaterForm_Load);
             this.ResumeLayout(false);
         }
 

@@ -14,7 +14,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Zennorio.WinForms.Utils;
-using Zennorio.Updater2.Gui;
 using Zennorio.Utils;
 
 namespace Zennorio.Updater2.Gui
@@ -88,22 +87,22 @@ namespace Zennorio.Updater2.Gui
         /// Shows <see cref="UpdaterForm"/> to inform user about available online installer update.
         /// </summary>
         /// <param name="downloadDirectoryPath">Directory to start download installer into, if new update downloading has been started.</param>
-        /// <param name="_app"><see cref="IUpdaterIntegration"/> of current application.</param>
+        /// <param name="app"><see cref="IUpdaterIntegration"/> of current application.</param>
         /// <param name="appDataDirPath">Zennorio's AppData directory or null to use default location.</param>
         /// <param name="showAsMainForm">True if dialog should form itself as main form of application and should call Application.Run on it.</param>
         /// <param name="appIsDpiAware">Indicates whether main application (hosting this dialog) is high DPI aware.</param>
         /// <returns>Result of update operation.</returns>
-        public static UpdateResult ShowOnlineInstaller(string downloadDirectoryPath, IUpdaterIntegration _app, string appDataDirPath, bool showAsMainForm, bool appIsDpiAware = false)
+        public static UpdateResult ShowOnlineInstaller(string downloadDirectoryPath, IUpdaterIntegration app, string appDataDirPath, bool showAsMainForm, bool appIsDpiAware = false)
         {
-            if (_app == null)
-                throw new ArgumentNullException(nameof(_app));
+            if (app == null)
+                throw new ArgumentNullException(nameof(app));
 
             try
             {
-                OnlineInstallerInfo installerInfo = OnlineInstallerInfo.FromFileName(CurrentExeFileNameWithoutExt, _app, appDataDirPath);
+                OnlineInstallerInfo installerInfo = OnlineInstallerInfo.FromFileName(CurrentExeFileNameWithoutExt, app, appDataDirPath);
 
                 var dialog = new UpdaterForm(appDataDirPath, appIsDpiAware);
-                dialog.app = _app;
+                dialog.app = app;
                 dialog.changelog = null;
                 dialog.currentAppVersion = installerInfo.InstalledVersion;
                 dialog.latestInstaller = null;
@@ -138,18 +137,18 @@ namespace Zennorio.Updater2.Gui
             }
             catch (OnlineInstallerInfo.UnknownFileNameFormatException ex)
             {
-                _app.LogError("Failed to parse online installer file name!", ex);
+                app.LogError("Failed to parse online installer file name!", ex);
                 MessageBox.Show("Unable to determine which application to install from online installer file name! Please do not rename the online installer downloaded.", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return UpdateResult.Error;
             }
             catch (WebException ex)
             {
-                _app.LogWarning("Search for updates failed! (network issue)", ex);
+                app.LogWarning("Search for updates failed! (network issue)", ex);
                 return UpdateResult.Error;
             }
             catch (Exception ex)
             {
-                _app.LogWarning("Search for updates failed!", ex);
+                app.LogWarning("Search for updates failed!", ex);
                 return UpdateResult.Error;
             }
         }
@@ -159,7 +158,7 @@ namespace Zennorio.Updater2.Gui
         /// </summary>
         /// <param name="latestInstaller">Mirror URLs etc. of installer to update to.</param>
         /// <param name="downloadDirectoryPath">Directory to start download installer into.</param>
-        /// <param name="_app"><see cref="IUpdaterIntegration"/> of current application.</param>
+        /// <param name="app"><see cref="IUpdaterIntegration"/> of current application.</param>
         /// <param name="changelog">Changelog of application. Information will be displayed in expandable part of dialog.</param>
         /// <param name="appDataDirPath">Zennorio's AppData directory or null to use default location.</param>
         /// <param name="clampToScreenOf">
@@ -168,13 +167,13 @@ namespace Zennorio.Updater2.Gui
         /// </param>
         /// <param name="appIsDpiAware">Indicates whether main application (hosting this dialog) is high DPI aware.</param>
         /// <returns>Result of update operation.</returns>
-        public static UpdateResult ShowUpdateDownloader(LatestAppInstaller latestInstaller, string downloadDirectoryPath, IUpdaterIntegration _app, Changelog changelog, Version currentAppVersion, string appDataDirPath, Form clampToScreenOf, bool appIsDpiAware = false)
+        public static UpdateResult ShowUpdateDownloader(LatestAppInstaller latestInstaller, string downloadDirectoryPath, IUpdaterIntegration app, Changelog changelog, Version currentAppVersion, string appDataDirPath, Form clampToScreenOf, bool appIsDpiAware = false)
         {
             if (latestInstaller == null)
                 throw new ArgumentNullException(nameof(latestInstaller));
 
-            if (_app == null)
-                throw new ArgumentNullException(nameof(_app));
+            if (app == null)
+                throw new ArgumentNullException(nameof(app));
 
             if (currentAppVersion == null)
                 throw new ArgumentNullException(nameof(currentAppVersion));
@@ -182,7 +181,7 @@ namespace Zennorio.Updater2.Gui
             try
             {
                 var dialog = new UpdaterForm(appDataDirPath, appIsDpiAware);
-                dialog.app = _app;
+                dialog.app = app;
                 dialog.changelog = changelog;
                 dialog.currentAppVersion = currentAppVersion;
                 dialog.latestInstaller = latestInstaller;
@@ -190,14 +189,14 @@ namespace Zennorio.Updater2.Gui
                 dialog.onlineInstallerInfo = null;
                 dialog.showAsMainForm = false;
 
-                WindowRect minSize = WindowRect.From(dialog);
+                WindowRect windowRect = WindowRect.From(dialog);
 
                 if (clampToScreenOf != null)
-                    minSize = minSize.ClampToScreenOf(clampToScreenOf);
+                    windowRect = windowRect.ClampToScreenOf(clampToScreenOf);
                 else
-                    minSize = minSize.ClampToScreen(null);
+                    windowRect = windowRect.ClampToScreen(null);
 
-                minSize.ApplyToBeforeFormLoad(dialog);
+                windowRect.ApplyToBeforeFormLoad(dialog);
 
                 var result = dialog.ShowDialog();
                 switch (result)
@@ -216,12 +215,12 @@ namespace Zennorio.Updater2.Gui
             }
             catch (WebException ex)
             {
-                _app.LogWarning("Search for updates failed! (network issue)", ex);
+                app.LogWarning("Search for updates failed! (network issue)", ex);
                 return UpdateResult.Error;
             }
             catch (Exception ex)
             {
-                _app.LogWarning("Search for updates failed!", ex);
+                app.LogWarning("Search for updates failed!", ex);
                 return UpdateResult.Error;
             }
         }
@@ -232,15 +231,15 @@ namespace Zennorio.Updater2.Gui
         private string downloadDirectoryPath;
         private Stopwatch downloadStopwatch;
         private LatestAppInstaller latestInstaller;
-        readonly private UpdaterFormState state;
+        private readonly UpdaterFormState state;
         private IUpdaterIntegration app;
-        readonly private string appDataDirPath;
+        private readonly string appDataDirPath;
         private Changelog changelog;
         private Version currentAppVersion;
         private OnlineInstallerInfo onlineInstallerInfo;
         internal bool showAsMainForm;
 
-        private void Form1_Load(object sender, EventArgs e)
+        private void UpdaterForm_Load(object sender, EventArgs e)
         {
             Text = Translations.GetTranslation(app, "Updater", "Title");
 
@@ -369,11 +368,7 @@ namespace Zennorio.Updater2.Gui
 
                 progressTimer.Start();
                 downloadStopwatch = Stopwatch.StartNew();
-                var progress = new Progress<DownloadProgress>(value =>
-                {
-                    progressTimer.SetLastProgress(value);
-                    return;
-                });
+                var progress = new Progress<DownloadProgress>(value => progressTimer.SetLastProgress(value));
 
                 Task.Factory.StartNew(() =>
                 {
@@ -451,8 +446,8 @@ namespace Zennorio.Updater2.Gui
                 return null;
 
             Exception[] innerExceptions = Array.Empty<Exception>();
-            if (ex is AggregateException agrException && agrException.InnerExceptions.Count > 0)
-                innerExceptions = agrException.InnerExceptions.ToArray();
+            if (ex is AggregateException aggregateException && aggregateException.InnerExceptions.Count > 0)
+                innerExceptions = aggregateException.InnerExceptions.ToArray();
             else if (ex.InnerException != null)
                 innerExceptions = new[] { ex.InnerException };
 
@@ -462,9 +457,9 @@ namespace Zennorio.Updater2.Gui
                 netExInfo = $"({netEx.Status})";
             }
 
-            string txe = indentation + ex.GetType().Name + netExInfo + ": " + ex.Message;
+            string description = indentation + ex.GetType().Name + netExInfo + ": " + ex.Message;
             if (innerExceptions.Length == 0)
-                return txe;
+                return description;
 
             var innerExceptionMessages = (from t in innerExceptions
                                           .Select((ie, idx) => Tuple.Create(idx, GetShortExceptionDescription(ie, indentation + "    ")))
@@ -472,7 +467,7 @@ namespace Zennorio.Updater2.Gui
                                           .OrderBy(g => g.Min(t => t.Item1))
                                               select t.Key).ToArray();
 
-            return txe + Environment.NewLine + string.Join(Environment.NewLine, innerExceptionMessages);
+            return description + Environment.NewLine + string.Join(Environment.NewLine, innerExceptionMessages);
         }
 
         private void UpdaterForm_FormClosing(object sender, FormClosingEventArgs e)
@@ -543,15 +538,15 @@ namespace Zennorio.Updater2.Gui
                     Controls.RemoveAt(0);
                     control.Dispose();
                 }
-                TControl control2 = new TControl();
+                TControl content = new TControl();
 
-                control2.Dock = DockStyle.Fill;
+                content.Dock = DockStyle.Fill;
 
                 if (IsDpiAware)
-                    control2.AutoScaleMode = AutoScaleMode.Dpi;
+                    content.AutoScaleMode = AutoScaleMode.Dpi;
 
-                Controls.Add(control2);
-                return control2;
+                Controls.Add(content);
+                return content;
             }
             finally
             {

@@ -1,6 +1,5 @@
 using System;
 using System.Windows.Forms;
-using Zennorio.Updater2.Gui;
 using Zennorio.WinForms.Utils;
 
 namespace Zennorio.Updater2.Gui
