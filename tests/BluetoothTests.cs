@@ -12,7 +12,7 @@ using Zennorio.Bluetooth.Reflection;
 
 namespace Zennorio.Tests
 {
-    /// <summary>Runs part 007 on the simulated devices of the WinRT stand-in (stubs/WinRT).</summary>
+    /// <summary>Runs Zennorio.Bluetooth on the simulated devices of the WinRT stand-in (stubs/WinRT).</summary>
     public class BluetoothTests : IDisposable
     {
         private static readonly Guid HeartRate = SigUuid(0x180D), Measurement = SigUuid(0x2A37), Location = SigUuid(0x2A38), ControlPoint = SigUuid(0x2A39);

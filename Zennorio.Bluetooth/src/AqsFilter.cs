@@ -1,14 +1,12 @@
 using System.Linq;
 
-/// <summary>
-/// This simplifies the creation of the Advanced Query Syntax (AQS) filters.
-/// https://docs.microsoft.com/en-us/windows/win32/search/-search-sql-devquery
-/// </summary>
 namespace Zennorio.Bluetooth
 {
 	/// <summary>
-	/// Helpers that build query strings by plain concatenation; callers combine the results, for
-	/// example And(Protocol(ProtocolId.BLE), Not(x)).
+	/// This simplifies the creation of the Advanced Query Syntax (AQS) filters
+	/// (https://docs.microsoft.com/en-us/windows/win32/search/-search-sql-devquery): helpers that
+	/// build query strings by plain concatenation; callers combine the results, for example
+	/// And(Protocol(ProtocolId.BLE), Not(x)).
 	/// </summary>
 	internal static class AqsFilter
 	{

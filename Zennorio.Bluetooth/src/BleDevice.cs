@@ -7,19 +7,18 @@ namespace Zennorio.Bluetooth
 
     using Zennorio.Bluetooth.Reflection;
 
-    using WinBtLeDevice = global::Windows.Devices.Bluetooth.BluetoothLEDevice;
-    using WinGattCmnSts = global::Windows.Devices.Bluetooth.GenericAttributeProfile.GattCommunicationStatus;
-    using WinGattDevSrvsRes = global::Windows.Devices.Bluetooth.GenericAttributeProfile.GattDeviceServicesResult;
-    using WinDevInfo = global::Windows.Devices.Enumeration.DeviceInformation;
+    using Windows.Devices.Bluetooth;
+    using Windows.Devices.Bluetooth.GenericAttributeProfile;
+    using Windows.Devices.Enumeration;
 
     public class BleDevice
         : BluetoothDeviceBase
         , IBleDevice
     {
-        private WinBtLeDevice _leDevice;
+        private BluetoothLEDevice _leDevice;
         private ReadOnlyCollection<IBleService> _services = new ReadOnlyCollection<IBleService>(new IBleService[0]);
 
-        internal BleDevice(WinDevInfo deviceInformation, string logPrefix)
+        internal BleDevice(DeviceInformation deviceInformation, string logPrefix)
             : base(deviceInformation)
         {
             this.LogPrefix = logPrefix;
@@ -36,13 +35,13 @@ namespace Zennorio.Bluetooth
 
         internal string LogPrefix { get; }
 
-        private WinBtLeDevice LEDevice
+        private BluetoothLEDevice LEDevice
         {
             get { return BtUtils.Get(ref this._leDevice); }
             set { BtUtils.Set(ref this._leDevice, value); }
         }
 
-        private void LEDevice_ConnectionStatusChanged(WinBtLeDevice leDevice, object args)
+        private void LEDevice_ConnectionStatusChanged(BluetoothLEDevice leDevice, object args)
         {
             try
             {
@@ -64,7 +63,7 @@ namespace Zennorio.Bluetooth
                 {
                     this.UpdateIsPaired(null);
                     this.IsConnected = (leDevice != null)
-                        ? leDevice.ConnectionStatus == global::Windows.Devices.Bluetooth.BluetoothConnectionStatus.Connected
+                        ? leDevice.ConnectionStatus == BluetoothConnectionStatus.Connected
                         : false;
                 }
             }
@@ -86,7 +85,7 @@ namespace Zennorio.Bluetooth
             }
         }
 
-        private void LEDevice_NameChanged(WinBtLeDevice leDevice, object args)
+        private void LEDevice_NameChanged(BluetoothLEDevice leDevice, object args)
         {
             try
             {
@@ -168,7 +167,7 @@ namespace Zennorio.Bluetooth
                     // FromIdAsync is marshalled to the UI thread, while the address-based factory
                     // below calls FromBluetoothAddressAsync directly.
                     var leDevice = await BluetoothSettings.InvokeOnUIAsync(async () =>
-                        await WinBtLeDevice.FromIdAsync(this.DeviceInfo.Id));
+                        await BluetoothLEDevice.FromIdAsync(this.DeviceInfo.Id));
                     if (leDevice == null)
                     {
                         throw new BluetoothException(this.LogPrefix
@@ -204,7 +203,7 @@ namespace Zennorio.Bluetooth
                 BluetoothSettings.RaiseDebugLog(logPrefix + " BluetoothLEDevice.FromBluetoothAddressAsync");
                 await BtApiSemaphore.ExecuteAsync(async () =>
                 {
-                    var leDevice = await WinBtLeDevice.FromBluetoothAddressAsync(address);
+                    var leDevice = await BluetoothLEDevice.FromBluetoothAddressAsync(address);
                     if (leDevice == null)
                     {
                         throw new DirectConnectionToAddressFailedException(logPrefix);
@@ -245,12 +244,12 @@ namespace Zennorio.Bluetooth
                 throw new BluetoothException(this.LogPrefix + " This method may not be called before a successful call to ConnectAsync!");
             }
 
-            WinGattDevSrvsRes result;
+            GattDeviceServicesResult result;
             try
             {
                 BluetoothSettings.RaiseDebugLog(this.LogPrefix + " BluetoothLEDevice.GetGattServicesAsync");
                 result = await BtApiSemaphore.ExecuteAsync(async () =>
-                    await (this.LEDevice?.GetGattServicesAsync(global::Windows.Devices.Bluetooth.BluetoothCacheMode.Uncached)));
+                    await (this.LEDevice?.GetGattServicesAsync(BluetoothCacheMode.Uncached)));
             }
             catch (Exception ex)
             {
@@ -260,21 +259,18 @@ namespace Zennorio.Bluetooth
             this.HandleServicesResult(" Failed to get services!", result);
         }
 
-        private void HandleServicesResult(string exceptionMessage, WinGattDevSrvsRes result)
+        private void HandleServicesResult(string exceptionMessage, GattDeviceServicesResult result)
         {
             // A null result or any status other than Success throws. A protocol error is described
             // in detail only when it carries a code; otherwise the generic status message is used.
-            if (result == null || result.Status != WinGattCmnSts.Success)
+            if (result == null || result.Status != GattCommunicationStatus.Success)
             {
-                if (result != null && result.Status == WinGattCmnSts.ProtocolError)
+                if (result != null && result.Status == GattCommunicationStatus.ProtocolError)
                 {
-                    if (result != null)
+                    if (result.ProtocolError.HasValue)
                     {
-                        if (result.ProtocolError.HasValue)
-                        {
-                            throw new BluetoothException($"{this.LogPrefix} {exceptionMessage} (Status: {result.Status}; "
-                                + $"ProtocolError: {ProtocolErrorParser.ParseProtocolError(result.ProtocolError)})");
-                        }
+                        throw new BluetoothException($"{this.LogPrefix} {exceptionMessage} (Status: {result.Status}; "
+                            + $"ProtocolError: {ProtocolErrorParser.ParseProtocolError(result.ProtocolError)})");
                     }
                 }
                 throw new BluetoothException($"{this.LogPrefix} {exceptionMessage} (Status: {result?.Status})");
@@ -315,12 +311,12 @@ namespace Zennorio.Bluetooth
                 throw new BluetoothException(this.LogPrefix + " This method may not be called before a successful call to ConnectAsync!");
             }
 
-            WinGattDevSrvsRes result;
+            GattDeviceServicesResult result;
             try
             {
                 BluetoothSettings.RaiseDebugLog(this.LogPrefix + " BluetoothLEDevice.GetGattServicesForUuidAsync");
                 result = await BtApiSemaphore.ExecuteAsync(async () =>
-                    await (this.LEDevice?.GetGattServicesForUuidAsync(uuid, global::Windows.Devices.Bluetooth.BluetoothCacheMode.Uncached)));
+                    await (this.LEDevice?.GetGattServicesForUuidAsync(uuid, BluetoothCacheMode.Uncached)));
             }
             catch (Exception ex)
             {

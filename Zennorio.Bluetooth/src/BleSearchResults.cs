@@ -44,8 +44,7 @@ namespace Zennorio.Bluetooth
         public IBleSearchResultItem[] GetSnapshot()
         {
             ThrowIfDisposed();
-            IBleSearchResultItem[] snapshot = GetSnapshot_Core();
-            return snapshot;
+            return GetSnapshot_Core();
         }
 
         private SearchResultItem[] GetSnapshot_Core()
@@ -329,8 +328,7 @@ namespace Zennorio.Bluetooth
         {
             // Atomic swap returns the previous flag, so a change flagged between two ticks is
             // reported exactly once.
-            bool oldValue = Interlocked.Exchange(ref _hasContentChanged, newValue ? 1 : 0) != 0;
-            return oldValue;
+            return Interlocked.Exchange(ref _hasContentChanged, newValue ? 1 : 0) != 0;
         }
 
         public event Action ContentChanged;

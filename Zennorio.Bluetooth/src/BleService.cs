@@ -157,7 +157,7 @@ namespace Zennorio.Bluetooth
                 // collection is still published below.
                 disposalHelper.CatchAll(
                     run: () => ClearAndReleaseCharacteristics(disposalHelper),
-                    failMesage: $"{LogPrefix} Failed to release old collection of characteristics!");
+                    failMessage: $"{LogPrefix} Failed to release old collection of characteristics!");
 
                 if (disposalHelper.HasException)
                 {
@@ -217,10 +217,8 @@ namespace Zennorio.Bluetooth
         /// </summary>
         private void ClearAndReleaseCharacteristics(TryCatchDisposalHelper disposalHelper)
         {
-            ReadOnlyCollection<IBleCharacteristic> oldCollection;
-
             // The value returned here is the collection being replaced.
-            oldCollection = BtUtils.Set(
+            ReadOnlyCollection<IBleCharacteristic> oldCollection = BtUtils.Set(
                 ref _characteristics,
                 new ReadOnlyCollection<IBleCharacteristic>(Array.Empty<IBleCharacteristic>()));
 
@@ -234,7 +232,7 @@ namespace Zennorio.Bluetooth
             {
                 disposalHelper.CatchAll(
                     run: () => ((BleCharacteristic)chr).Release(),
-                    failMesage: $"{LogPrefix} Failed to release characteristic!");
+                    failMessage: $"{LogPrefix} Failed to release characteristic!");
             }
         }
 
@@ -260,7 +258,7 @@ namespace Zennorio.Bluetooth
 
             disposalHelper.CatchAll(
                 run: () => ClearAndReleaseCharacteristics(disposalHelper),
-                failMesage: $"{LogPrefix} Failed to release collection of characteristics!");
+                failMessage: $"{LogPrefix} Failed to release collection of characteristics!");
 
             // The service is disposed inside the semaphore so the dispose never overlaps an
             // in-flight Bluetooth call.
@@ -272,7 +270,7 @@ namespace Zennorio.Bluetooth
                         service.Dispose();
                         BluetoothSettings.RaiseDebugLog($"{LogPrefix} {nameof(GattDeviceService)} disposed : {uuid}");
                     }),
-                failMesage: $"{LogPrefix} Failed to dispose service!");
+                failMessage: $"{LogPrefix} Failed to dispose service!");
 
             disposalHelper.RethrowAll();
         }

@@ -14,9 +14,9 @@ namespace Zennorio.Bluetooth
     /// </summary>
     public class BleValue : IBleValue
     {
-        internal BleValue(IBuffer _buffer)
+        internal BleValue(IBuffer buffer)
         {
-            Buffer = _buffer ?? throw new ArgumentNullException(nameof(_buffer));
+            Buffer = buffer ?? throw new ArgumentNullException(nameof(buffer));
         }
 
         internal IBuffer Buffer { get; }

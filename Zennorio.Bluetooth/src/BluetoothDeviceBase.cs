@@ -116,10 +116,9 @@ namespace Zennorio.Bluetooth
             }
 
             string oldValue = BtUtils.Set(ref _deviceName, newValue);
-            const StringComparison revCmp = StringComparison.Ordinal;
             // Compared ordinally so a change in letter case alone still counts as a rename and is
             // reported.
-            if (!string.Equals(newValue, oldValue, revCmp))
+            if (!string.Equals(newValue, oldValue, StringComparison.Ordinal))
             {
                 RaisePropertyChanged(nameof(DeviceName));
                 return true;
@@ -256,11 +255,11 @@ namespace Zennorio.Bluetooth
                     return addr;
                 }
 
-                ulong? rawHandleVal = GetRawBluetoothAddress_UInt64();
-                if (rawHandleVal.HasValue)
+                ulong? rawAddress = GetRawBluetoothAddress_UInt64();
+                if (rawAddress.HasValue)
                 {
                     // Returns null when neither form is available.
-                    return BluetoothAddress.ToString(rawHandleVal.Value);
+                    return BluetoothAddress.ToString(rawAddress.Value);
                 }
 
                 return null;
@@ -293,7 +292,7 @@ namespace Zennorio.Bluetooth
         /// </summary>
         protected virtual string GetRawBluetoothAddress_String()
         {
-            string addr = TryGetDeviceProperty("System.Devices.Aep.DeviceAddress")?.ToString();
+            string addr = TryGetDeviceProperty(RequestedProperties.DeviceAddress)?.ToString();
             if (string.IsNullOrEmpty(addr) == false)
             {
                 return addr;
@@ -327,10 +326,7 @@ namespace Zennorio.Bluetooth
             // Missing parts are dropped, so a disconnected, unpaired device with no address prints
             // only its name.
             var filled = new[]{ btAddr, name, conn, paired };
-            // ReSharper disable once RedundantEnumerableCastCall
-            var joined = string.Join(separator, filled.Where(str => string.IsNullOrEmpty(str) == false).Cast<string>());
-
-            return joined;
+            return string.Join(separator, filled.Where(str => string.IsNullOrEmpty(str) == false));
         }
 
         #region Debug helpers

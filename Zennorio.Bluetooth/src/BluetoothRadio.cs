@@ -45,10 +45,4 @@ namespace Zennorio.Bluetooth
             }
         }
     }
-
-    internal static class WinrtBleHelper
-    {
-        /// <summary>Restarts the Bluetooth adapter by turning its radio off and on.</summary>
-        public static void WmiDisableThenEnable() => BluetoothRadio.TryCycleDefaultRadio(TimeSpan.FromSeconds(1));
-    }
 }

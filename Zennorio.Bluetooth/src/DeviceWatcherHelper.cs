@@ -1,8 +1,3 @@
-using Zennorio.Bluetooth.Reflection;
-using Windows.Devices.Bluetooth;
-using Windows.Devices.Bluetooth.Advertisement;
-using Windows.Devices.Enumeration;
-using Windows.UI.Core;
 
 namespace Zennorio.Bluetooth
 {
@@ -14,12 +9,12 @@ namespace Zennorio.Bluetooth
         /// </summary>
         private static readonly string BtClassicAqs_AllDevices =
             AqsFilter.And(
-                AqsFilter.Protocol("e0cbf06c-cd8b-4647-bb8a-263b43f0f974"),
-                AqsFilter.Not(AqsFilter.Protocol("bb7bb05e-5972-42b5-94fc-76eaa7084d49"))
+                AqsFilter.Protocol(AqsFilter.ProtocolId.BluetoothClassic),
+                AqsFilter.Not(AqsFilter.Protocol(AqsFilter.ProtocolId.BLE))
             );
 
         private static readonly string BleAqs_AllDevices =
-            AqsFilter.Protocol("bb7bb05e-5972-42b5-94fc-76eaa7084d49");
+            AqsFilter.Protocol(AqsFilter.ProtocolId.BLE);
 
         /// <summary>
         /// Each match is wrapped in a new BtClassicDevice that is not yet connected.

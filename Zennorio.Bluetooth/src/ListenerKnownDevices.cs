@@ -50,7 +50,7 @@ namespace Zennorio.Bluetooth
 				device.IsAdded = true;
 				bool isRelevant = Listener.IsRelevantDevice(device);
 				if (isRelevant || Reflection.BluetoothSettings.LogAllAdvertisements)
-					Reflection.BluetoothSettings.RaiseDebugLog($"BleAdv.Received {device.BluetoothAddress} {advertisement.Name} {advertisement.AdvertisemetType} {advertisement.RawRssi}");
+					Reflection.BluetoothSettings.RaiseDebugLog($"BleAdv.Received {device.BluetoothAddress} {advertisement.Name} {advertisement.AdvertisementType} {advertisement.RawRssi}");
 				if (!isRelevant)
 					return;
 			}

@@ -7,7 +7,7 @@ namespace Zennorio.Bluetooth
     {
         /// <summary>
         /// Returns an empty string for null, the table name for a known code, and otherwise a text
-        /// with the decimal code, e.g. 0x10 gives "unknown protocol error (16)".
+        /// with the decimal code, e.g. 0x12 gives "unknown protocol error (18)".
         /// </summary>
         internal static string ParseProtocolError(this byte? error)
         {
@@ -26,8 +26,7 @@ namespace Zennorio.Bluetooth
         }
 
         /// <summary>
-        /// Code 0x10 has no entry, so it is reported as unknown; 0x0F carries two names in one
-        /// text.
+        /// The ATT error codes 0x01 to 0x11 of the Bluetooth Core specification.
         /// </summary>
         private static readonly
             Dictionary<byte, string> knownProtocolErrors =

@@ -49,7 +49,7 @@ namespace Zennorio.Bluetooth
     /// <summary>
     /// Only numbers connection attempts in the debug log; it is incremented without Interlocked.
     /// </summary>
-    int currentConectToDeviceCount = 0;
+    int currentConnectToDeviceCount = 0;
 
     readonly object startStopLock = new object();
 
@@ -176,7 +176,7 @@ namespace Zennorio.Bluetooth
 
       // Setting the same status again does nothing unless force is set. AfterSearchStartFailed
       // relies on force to restart a search while the status is already DeviceSearching.
-      if (!(oldStatus == newStatus) || force)
+      if (oldStatus != newStatus || force)
       {
         RaiseDebugLog($"{oldStatus} --> {newStatus}", file: file, member: member, line: line);
         OnLeavingStatus(oldStatus, newStatus);
@@ -275,7 +275,7 @@ namespace Zennorio.Bluetooth
         var newStatus = GetReconnectInitialStatus();
         // The transition happens only from None, so calling Start on a running manager does
         // nothing.
-        bool didChangeStatus = ChangeStatusTo(newStatus, BtManagerStatus.None);
+        ChangeStatusTo(newStatus, BtManagerStatus.None);
       }
     }
 
@@ -628,8 +628,8 @@ namespace Zennorio.Bluetooth
           return;
         }
 
-        currentConectToDeviceCount++;
-        int thisOperationIndex = currentConectToDeviceCount;
+        currentConnectToDeviceCount++;
+        int thisOperationIndex = currentConnectToDeviceCount;
 
         string? thisAddress = AddressToConnectTo;
         RaiseDebugLog($"Connecting to address:  [{thisOperationIndex}]  {thisAddress}");
@@ -798,7 +798,7 @@ namespace Zennorio.Bluetooth
         RaiseErrorLog("Failed to connect to device!", ex);
         // Only reached on errors outside the inner catches. It restarts the adapter and breaks
         // into the debugger if one is attached.
-        WinrtBleHelper.WmiDisableThenEnable();
+        BluetoothRadio.TryCycleDefaultRadio(BtRadioOffDuration);
         if (Debugger.IsAttached)
           Debugger.Break();
       }

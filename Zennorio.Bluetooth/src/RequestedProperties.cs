@@ -19,9 +19,9 @@ namespace Zennorio.Bluetooth
 
             "System.Devices.Aep.ContainerId",
 
-            "System.Devices.Aep.DeviceAddress",
+            DeviceAddress,
 
-            "System.Devices.Aep.IsConnected",
+            IsConnected,
 
             "System.Devices.Aep.IsPaired",
 
@@ -29,9 +29,9 @@ namespace Zennorio.Bluetooth
 
             "System.Devices.Aep.ProtocolId",
 
-            "System.Devices.Aep.Bluetooth.Le.IsConnectable",
+            BleIsConnectable,
 
-            "System.Devices.Aep.SignalStrength",
+            SignalStrength,
         };
 
         /// <summary>

@@ -24,7 +24,7 @@ namespace Zennorio.Bluetooth
             }
         }
 
-        internal void CatchAll(Action run, string failMesage)
+        internal void CatchAll(Action run, string failMessage)
         {
             // A null action is skipped and records nothing.
             if (run == null) return;
@@ -34,7 +34,7 @@ namespace Zennorio.Bluetooth
             }
             catch (Exception ex)
             {
-                this.CollectError(failMesage, ex);
+                this.CollectError(failMessage, ex);
             }
         }
 

@@ -86,8 +86,7 @@ namespace Zennorio.Bluetooth
                     /*
                      * May invoke BT w/ WinRT API:
                      */
-                    var name = BtApiSemaphore.Execute(() => this.radio.Name);
-                    return name;
+                    return BtApiSemaphore.Execute(() => this.radio.Name);
                 }
                 catch (Exception ex)
                 {
@@ -111,7 +110,7 @@ namespace Zennorio.Bluetooth
                     {
                         // Unknown and Disabled both map to null, meaning the state can't be read
                         // as on or off.
-                        default: return (bool?)null;
+                        default: return null;
                         case RadioState.On: return true;
                         case RadioState.Off: return false;
                     }
@@ -148,7 +147,5 @@ namespace Zennorio.Bluetooth
                     "Failed to set radio state!", ex);
             }
         }
-
-        private RadioState GetState() => this.radio.State;
     }
 }

@@ -11,11 +11,11 @@ namespace Zennorio.Bluetooth
     {
         internal readonly struct Advertisement
         {
-            internal Advertisement(UInt64 address64, string name, BluetoothLEAdvertisementType advertisemetType, short rawRssi)
+            internal Advertisement(UInt64 address64, string name, BluetoothLEAdvertisementType advertisementType, short rawRssi)
             {
                 this.AddressU64 = address64;
                 this.Name = name;
-                this.AdvertisemetType = advertisemetType;
+                this.AdvertisementType = advertisementType;
                 this.RawRssi = rawRssi;
             }
 
@@ -23,7 +23,7 @@ namespace Zennorio.Bluetooth
 
             internal string Name { get; }
 
-            internal BluetoothLEAdvertisementType AdvertisemetType { get; }
+            internal BluetoothLEAdvertisementType AdvertisementType { get; }
 
             internal short RawRssi { get; }
         }
@@ -36,7 +36,7 @@ namespace Zennorio.Bluetooth
 
         private readonly object syncLock;
         private readonly BluetoothLEAdvertisementWatcher watcher;
-        private readonly TaskCompletionSource<BluetoothError> tscStopped;
+        private readonly TaskCompletionSource<BluetoothError> tcsStopped;
         private bool isStarted;
         private bool isStopped;
 
@@ -45,7 +45,7 @@ namespace Zennorio.Bluetooth
         {
             this.syncLock = new object();
             this.watcher = new BluetoothLEAdvertisementWatcher();
-            this.tscStopped = new TaskCompletionSource<BluetoothError>();
+            this.tcsStopped = new TaskCompletionSource<BluetoothError>();
 
             // Active scanning requests scan responses, which can carry the local name.
             this.watcher.ScanningMode = BluetoothLEScanningMode.Active;
@@ -121,7 +121,7 @@ namespace Zennorio.Bluetooth
         {
             get
             {
-                return this.tscStopped.Task;
+                return this.tcsStopped.Task;
             }
         }
 
@@ -129,7 +129,7 @@ namespace Zennorio.Bluetooth
         {
             get
             {
-                return this.tscStopped.Task.IsCompleted;
+                return this.tcsStopped.Task.IsCompleted;
             }
         }
 
@@ -141,7 +141,7 @@ namespace Zennorio.Bluetooth
             {
                 if (this.IsDisposed) return;
 
-                var advertisemetType = args.AdvertisementType;
+                var advertisementType = args.AdvertisementType;
                 // Undirected advertisements that cannot be connected are not reported.
                 if (args.AdvertisementType == BluetoothLEAdvertisementType.NonConnectableUndirected)
                 {
@@ -166,7 +166,7 @@ namespace Zennorio.Bluetooth
                 this.Received?.Invoke(
                     this,
                     new Advertisement(
-                        args.BluetoothAddress, args.Advertisement.LocalName, advertisemetType, rawRssi));
+                        args.BluetoothAddress, args.Advertisement.LocalName, advertisementType, rawRssi));
             }
             catch (Exception ex)
             {
@@ -184,7 +184,7 @@ namespace Zennorio.Bluetooth
                 // After Dispose only StoppedTask is completed, so its awaiters do not hang.
                 if (this.IsDisposed)
                 {
-                    this.tscStopped.TrySetResult(args.Error);
+                    this.tcsStopped.TrySetResult(args.Error);
                     return;
                 }
 
@@ -199,7 +199,7 @@ namespace Zennorio.Bluetooth
                 this.BeginStop_WithoutDisposeCheck();
                 // TrySetResult tolerates a repeated Stopped event; StoppedTask completes with the
                 // error the watcher reported.
-                this.tscStopped.TrySetResult(args.Error);
+                this.tcsStopped.TrySetResult(args.Error);
                 this.Stopped?.Invoke(this);
             }
             catch (Exception ex)

@@ -1,5 +1,5 @@
 // Stand-in for the Windows Runtime (Windows.Foundation, Windows.Storage.Streams, and what
-// System.Runtime.WindowsRuntime adds on .NET Framework): only what part 007 calls.
+// System.Runtime.WindowsRuntime adds on .NET Framework): only what Zennorio.Bluetooth calls.
 using System;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -23,16 +23,6 @@ namespace Windows.Foundation
 
         /// <summary>An operation that completes on the thread pool, as the real ones do.</summary>
         internal static IAsyncOperation<TResult> Run(Func<TResult> func) => new AsyncOperation<TResult>(System.Threading.Tasks.Task.Run(func));
-    }
-}
-
-namespace Windows.UI.Core
-{
-    public enum CoreDispatcherPriority
-    {
-        Low = -1,
-        Normal = 0,
-        High = 1,
     }
 }
 

@@ -1,5 +1,5 @@
 // Stand-in only (no such API on Windows): the simulated Bluetooth radio and devices that a test or
-// the example puts in range, so that part 007 runs on machines without Bluetooth.
+// the example puts in range, so that Zennorio.Bluetooth runs on machines without Bluetooth.
 using System;
 using System.Collections.Generic;
 using System.Linq;
