@@ -280,7 +280,7 @@ namespace Zennorio.Bluetooth
             {
                 // New wrappers are built before the old ones are released, so a failure while
                 // building them leaves the existing collection untouched.
-                var tempServices = result.Services
+                var newServices = result.Services
                     .Select(srv => new BleService(this, srv))
                     .ToArray();
                 var disposalHelper = new TryCatchDisposalHelper();
@@ -294,7 +294,7 @@ namespace Zennorio.Bluetooth
                         disposalHelper.AllExceptions);
                 }
                 
-                this.Services = new ReadOnlyCollection<IBleService>(tempServices);
+                this.Services = new ReadOnlyCollection<IBleService>(newServices);
             }
             catch (Exception ex)
             {
@@ -338,13 +338,13 @@ namespace Zennorio.Bluetooth
         {
             // The field is swapped to an empty collection before the old services are released, so
             // readers never see services that are mid-release.
-            var tempSrvs = BtUtils.Set(ref this._services, new ReadOnlyCollection<IBleService>(new IBleService[0]));
-            if (tempSrvs == null || tempSrvs.Count == 0)
+            var oldServices = BtUtils.Set(ref this._services, new ReadOnlyCollection<IBleService>(new IBleService[0]));
+            if (oldServices == null || oldServices.Count == 0)
             {
                 return;
             }
 
-            foreach (var srv in tempSrvs)
+            foreach (var srv in oldServices)
             {
                 // Each service is released under CatchAll, so one failure does not skip the rest.
                 // Every entry is assumed to be a BleService, since this class creates them all.

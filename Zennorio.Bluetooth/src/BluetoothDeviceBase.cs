@@ -157,9 +157,8 @@ namespace Zennorio.Bluetooth
 
             private set
             {
-                var newVal = value;
-                var oldVal = BtUtils.Set(ref _isPaired, newVal);
-                if (newVal != oldVal)
+                var oldValue = BtUtils.Set(ref _isPaired, value);
+                if (value != oldValue)
                 {
                     RaisePropertyChanged(nameof(IsPaired));
                 }
@@ -201,13 +200,9 @@ namespace Zennorio.Bluetooth
 
             protected set
             {
-                bool oldVal, newVal;
-                oldVal = isConnectedWaitHandle.IsSet;
-                newVal = value;
-
-                if (oldVal != newVal)
+                if (isConnectedWaitHandle.IsSet != value)
                 {
-                    SetIsConnected_NoChecks(newVal);
+                    SetIsConnected_NoChecks(value);
                     RaisePropertyChanged(nameof(IsConnected));
                 }
             }
@@ -312,16 +307,11 @@ namespace Zennorio.Bluetooth
         public override string ToString()
         {
             const string separator = " ";
-            string name;
-            string btAddr;
-            string conn;
-            string paired;
+            string btAddr = BluetoothAddressString;
+            string name = DeviceName;
 
-            btAddr = BluetoothAddressString;
-            name = DeviceName;
-
-            conn = IsConnected ? "connected" : null;
-            paired = IsPaired ? "paired" : null;
+            string conn = IsConnected ? "connected" : null;
+            string paired = IsPaired ? "paired" : null;
 
             // Missing parts are dropped, so a disconnected, unpaired device with no address prints
             // only its name.
