@@ -2,12 +2,10 @@ using Zennorio.Bluetooth.Reflection;
 using System;
 using System.Collections.ObjectModel;
 using System.Linq;
-using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using Windows.Devices.Bluetooth;
 using Windows.Devices.Bluetooth.GenericAttributeProfile;
 using Windows.Devices.Enumeration;
-using static Windows.Devices.Bluetooth.GenericAttributeProfile.GattDeviceService;
 
 namespace Zennorio.Bluetooth
 {

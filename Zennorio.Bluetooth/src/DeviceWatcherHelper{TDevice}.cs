@@ -1,12 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
-using System.Runtime.InteropServices.WindowsRuntime;
 using System.Threading;
 using System.Threading.Tasks;
 
 using Zennorio.Bluetooth.Reflection;
-using Windows.Devices.Bluetooth;
 using Windows.Devices.Enumeration;
 
 

@@ -2,7 +2,6 @@ using System;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 
-using Zennorio.Bluetooth.Reflection;
 
 
 namespace Zennorio.Bluetooth

@@ -1,5 +1,4 @@
 using System;
-using Zennorio.Bluetooth.Reflection;
 
 namespace Zennorio.Bluetooth
 {

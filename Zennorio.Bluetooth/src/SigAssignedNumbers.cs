@@ -5,7 +5,6 @@ namespace Zennorio.Bluetooth
     using System.Globalization;
     using System.IO;
     using System.Linq;
-    using System.Reflection;
     using System.Threading;
 
     using Zennorio.Bluetooth.Reflection;
