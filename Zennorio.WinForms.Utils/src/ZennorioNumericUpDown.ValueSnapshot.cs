@@ -1,10 +1,8 @@
 using System;
-using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
 using System.Linq;
 using System.Windows.Forms;
-using System.Runtime.CompilerServices;
 
 namespace Zennorio.WinForms.Utils {
     partial class ZennorioNumericUpDown {
