@@ -136,7 +136,7 @@ namespace Zennorio.Updater2
 
         public LatestAppInstaller(
             [NotNull] Version version,
-            [NotNull] DateTime releaseDate,
+            DateTime releaseDate,
             [NotNull] string md5,
             [NotNull] [ItemNotNull] string[] mirrors,
             [ItemNotNull] [CanBeNull] Version[] offerDowngradeFor = null)

@@ -15,7 +15,7 @@ namespace Zennorio.Updater2.Gui
 
         private bool _allowFormClose;
 
-        private readonly Object syncLock = new object();
+        private readonly object syncLock = new object();
 
         internal UpdaterFormState(UpdaterForm updaterForm)
         {
